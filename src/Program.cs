@@ -90,19 +90,19 @@ internal partial class Shield : WinApplication
             // Apply comes after all four settings are assigned, so the Gaming Pro phase measures
             // the combined configuration.
             Config.Profile = "Gaming"; Config.Model = "Gaming Pro"; Config.ProStats = true; Config.Fps = false; Apply();
-            await Period("Gaming Pro • perfil Gaming", 100);
+            await BenchPeriod("Gaming Pro • perfil Gaming", 100);
             Config.Profile = "Padrão"; Config.Model = Models[0]; Apply();
-            await Period("Signature • barra ociosa", 90);
+            await BenchPeriod("Signature • barra ociosa", 90);
             Search();
             var terms = new[] { "bluetooh", "som", "personalizacao", "aplicativos", "teclado", "energia", "controle", "documentos", "chrome", "wifi", "rede", "explorador" };
             // The callback gets the second index and cycles through the 12 terms, so second 13
             // types terms[1], "som".
-            await Period("Uso • pesquisa e navegação", 80, i => input.Text = terms[i % terms.Length]);
+            await BenchPeriod("Uso • pesquisa e navegação", 80, i => input.Text = terms[i % terms.Length]);
             CloseSearch();
             // ReindexPeriodically is called as the per-second callback with the loop index.
-            await Period("Indexação • atualização a cada 10 s", 80, ReindexPeriodically);
+            await BenchPeriod("Indexação • atualização a cada 10 s", 80, ReindexPeriodically);
             SetMode("Original");
-            await Period("Repouso • barra e painel fechados", 90);
+            await BenchPeriod("Repouso • barra e painel fechados", 90);
             BenchLog("Fim");
             Quit();
         }
@@ -113,7 +113,7 @@ internal partial class Shield : WinApplication
     /// Runs for seconds one-second samples. The optional row callback runs after each sample, so
     /// its cost shows up in the next reading.
     /// </summary>
-    private async Task Period(string label, int seconds, Action<int> row = null)
+    private async Task BenchPeriod(string label, int seconds, Action<int> row = null)
     {
         using var self = Process.GetCurrentProcess();
         // Process caches its counters, so each reading is taken after a Refresh.

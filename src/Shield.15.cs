@@ -114,6 +114,10 @@ internal static class Desktop {
     /// </summary>
     private static readonly EventProc onShow = OnShow;
 
+    /// <summary>
+    /// Dock slots per screen edge, one for each alignment (Início, Centro, Fim).
+    /// </summary>
+    internal const uint Slots = 3;
     internal static bool Pending { get { return File.Exists(file); } }
     internal static bool Lease { get { return guard != null; } }
     internal static bool Accessible { get { return Bars().Length > 0; } }

@@ -51,7 +51,6 @@ using FT = System.Windows.Forms.Screen;
 
 
 partial class Shield : System.Windows.Application {
-int timeColumn = -1;
 
 // Offline SHA-256 verification of the extracted presentation-monitoring tool.
 // Verification occurs before every launch and keeps FPS measurement
@@ -99,7 +98,7 @@ void CheckFps() {
   Diagnostics.Process current=presentMon;pmPid=fw;current.OutputDataReceived+=delegate(object o,Diagnostics.DataReceivedEventArgs e){lock(frameLock)if(presentMon==current)ParseFrame(e.Data);};current.ErrorDataReceived+=delegate(object o,Diagnostics.DataReceivedEventArgs e){};current.Start();current.BeginOutputReadLine();current.BeginErrorReadLine();retryPm=DateTime.UtcNow.AddSeconds(45);
  } catch(Exception e){Settings.Log("FPS "+e.GetType().Name);StopFps();retryPm=DateTime.UtcNow.AddMinutes(2);}
 }
-static async Task<T> WaitOp<T>(Windows.Foundation.IAsyncOperation<T> op){var tcs=new TaskCompletionSource<T>();op.Completed=delegate(Windows.Foundation.IAsyncOperation<T> done,Windows.Foundation.AsyncStatus s){if(s==Windows.Foundation.AsyncStatus.Completed)tcs.SetResult(done.GetResults());else if(s==Windows.Foundation.AsyncStatus.Error){try{tcs.SetException(done.ErrorCode);}catch{tcs.SetException(new InvalidOperationException("GSMTC falhou"));}}else tcs.SetException(new OperationCanceledException());};return await tcs.Task;}
+static async Task<T> AwaitOp<T>(Windows.Foundation.IAsyncOperation<T> op){var tcs=new TaskCompletionSource<T>();op.Completed=delegate(Windows.Foundation.IAsyncOperation<T> done,Windows.Foundation.AsyncStatus s){if(s==global::Windows.Foundation.AsyncStatus.Completed)tcs.SetResult(done.GetResults());else if(s==global::Windows.Foundation.AsyncStatus.Error){try{tcs.SetException(done.ErrorCode);}catch{tcs.SetException(new InvalidOperationException("GSMTC falhou"));}}else tcs.SetException(new OperationCanceledException());};return await tcs.Task;}
 FrameworkElement Player() {
  StackPanel panel=new StackPanel();
  DockPanel d=new DockPanel(); cover=new Image{Width=56,Height=56,Margin=new Thickness(0,0,12,0),Visibility=Visibility.Collapsed}; Docked(d,cover,Dock.Left);
@@ -110,17 +109,17 @@ FrameworkElement Player() {
  return panel;
 }
 async void CommandMedia(int cmd){
- try{var session=(await WaitOp(Global.GlobalSystemMediaTransportControlsSessionManager.RequestAsync())).GetCurrentSession();if(cmd==0)await WaitOp(session.TrySkipPreviousAsync());if(cmd==1){var info=await WaitOp(session.TryGetMediaPropertiesAsync());if(info.Title!=track.Text)return;var status=session.GetPlaybackInfo().PlaybackStatus;if(status==Global.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)await WaitOp(session.TryPauseAsync());else if(status==Global.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Paused)await WaitOp(session.TryPlayAsync());else await WaitOp(session.TryTogglePlayPauseAsync());}if(cmd==2)await WaitOp(session.TrySkipNextAsync());ReadMedia();}catch(Exception){}
+ try{var session=(await AwaitOp(Global.GlobalSystemMediaTransportControlsSessionManager.RequestAsync())).GetCurrentSession();if(cmd==0)await AwaitOp(session.TrySkipPreviousAsync());if(cmd==1){var info=await AwaitOp(session.TryGetMediaPropertiesAsync());if(info.Title!=track.Text)return;var status=session.GetPlaybackInfo().PlaybackStatus;if(status==Global.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)await AwaitOp(session.TryPauseAsync());else if(status==Global.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Paused)await AwaitOp(session.TryPlayAsync());else await AwaitOp(session.TryTogglePlayPauseAsync());}if(cmd==2)await AwaitOp(session.TrySkipNextAsync());ReadPlayer();}catch(Exception){}
 }
-async void ReadMedia() {
+async void ReadPlayer() {
  try {
-  var m=Global.GlobalSystemMediaTransportControlsSessionManager.RequestAsync();var session=(await WaitOp(m)).GetCurrentSession();
+  var m=Global.GlobalSystemMediaTransportControlsSessionManager.RequestAsync();var session=(await AwaitOp(m)).GetCurrentSession();
   if(session==null){track.Text="Nenhuma mídia ativa";artist.Text="Player compatível com SMTC necessário";cover.Visibility=System.Windows.Visibility.Collapsed;trackKey="";progress.Visibility=Visibility.Collapsed;controls.Children.Clear();return;}
-  var info=await WaitOp(session.TryGetMediaPropertiesAsync());denied=false;
+  var info=await AwaitOp(session.TryGetMediaPropertiesAsync());denied=false;
   track.Text=string.IsNullOrWhiteSpace(info.Title)?session.SourceAppUserModelId:info.Title;artist.Text=info.Artist??"";
   string key=track.Text+"|"+artist.Text+"|"+session.SourceAppUserModelId+"|"+(info.Thumbnail!=null);
-  if(key!=trackKey){ trackKey=key;cover.Source=null;cover.Visibility=System.Windows.Visibility.Collapsed;TextBlock logo=CreateIcon(Search("Spotify")==null?"\uE93C":"\uE9D9",24,muted);logo.Width=cover.Width;logo.Height=cover.Height;logo.TextAlignment=TextAlignment.Center;logo.VerticalAlignment=VerticalAlignment.Center;DockPanel d=(DockPanel)cover.Parent;d.Children.Remove(cover);Docked(d,logo,Dock.Left);
-   if(info.Thumbnail!=null)try{var sm=await WaitOp(info.Thumbnail.OpenReadAsync());using(var r=new Sync.DataReader(sm.GetInputStreamAt(0))){await WaitOp(r.LoadAsync((uint)sm.Size));byte[] b=new byte[sm.Size];r.ReadBytes(b);var bi=new Imaging.BitmapImage();bi.BeginInit();var mem=new IO.MemoryStream(b);bi.StreamSource=mem;bi.CacheOption=Imaging.BitmapCacheOption.OnLoad;bi.EndInit();bi.Freeze();if(trackKey==key){cover.Source=bi;d.Children.Remove(logo);Docked(d,cover,Dock.Left);cover.Visibility=System.Windows.Visibility.Visible;}}}catch(Exception){}}
+  if(key!=trackKey){ trackKey=key;cover.Source=null;cover.Visibility=System.Windows.Visibility.Collapsed;TextBlock logo=CreateIcon(Match("Spotify").Length==0?"\uE93C":"\uE9D9",24,muted);logo.Width=cover.Width;logo.Height=cover.Height;logo.TextAlignment=TextAlignment.Center;logo.VerticalAlignment=VerticalAlignment.Center;DockPanel d=(DockPanel)cover.Parent;d.Children.Remove(cover);Docked(d,logo,Dock.Left);
+   if(info.Thumbnail!=null)try{var sm=await AwaitOp(info.Thumbnail.OpenReadAsync());using(var r=new Sync.DataReader(sm.GetInputStreamAt(0))){await AwaitOp(r.LoadAsync((uint)sm.Size));byte[] b=new byte[sm.Size];r.ReadBytes(b);var bi=new Imaging.BitmapImage();bi.BeginInit();var mem=new IO.MemoryStream(b);bi.StreamSource=mem;bi.CacheOption=Imaging.BitmapCacheOption.OnLoad;bi.EndInit();bi.Freeze();if(trackKey==key){cover.Source=bi;d.Children.Remove(logo);Docked(d,cover,Dock.Left);cover.Visibility=System.Windows.Visibility.Visible;}}}catch(Exception){}}
   var props=session.GetTimelineProperties();
   progress.Visibility=Visibility.Visible;progress.Width=props.EndTime.TotalSeconds>0?Math.Max(0,Math.Min(280*props.Position.TotalSeconds/props.EndTime.TotalSeconds,280)):0;
   controls.Children.Clear();var playback=session.GetPlaybackInfo();double S=Config.Size*.82/5;foreach(Tuple<int,string,Action> button in new Tuple<int,string,Action>[]{Tuple.Create(0,"\uE892",(Action)delegate{CommandMedia(0);}),Tuple.Create(1,playback.PlaybackStatus==Global.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing?"\uE769":"\uE768",(Action)delegate{CommandMedia(1);}),Tuple.Create(2,"\uE893",(Action)delegate{CommandMedia(2);})}){ Border b=AppIcon(null,button.Item2,button.Item3,S);b.BorderThickness=new Thickness();b.Background=Brushes.Transparent;b.Width=b.Height=Config.Size*.82;b.Margin=new Thickness(button.Item1==1?2:0);controls.Children.Add(b);}

@@ -236,7 +236,7 @@ internal partial class Shield : Application {
                 if (result != null) {
                     // The cache is bounded by clearing it entirely: when it already holds 384
                     // images, adding the next one leaves it holding just 1.
-                    if (icons.Count >= 384) icons.Clear();
+                    if (icons.Count >= PictureCache.Size) icons.Clear();
                     icons[key] = result;
                 }
                 List<Image> pending;

@@ -574,7 +574,7 @@ partial class Shield
         Apply();
         Shot(main, "V21-Escuro");
         Check(!light, "Fundo escuro");
-        Config.Theme = Settings.Themes[0];
+        Config.Theme = themes[0];
         Config.Hide = false;
         Config.Mode = Settings.Modes[0];
         Apply();
@@ -585,27 +585,27 @@ partial class Shield
         Shot(main, "V21-Pesquisa");
         Config.Hide = true;
         Config.Mode = Settings.Modes[1];
-        Config.DockPos = Settings.Positions[0];
+        Config.DockPos = Edges[0];
         Config.Approved = true;
         Apply();
         if (AnyWidget) { Shot(widgets.First().W, "V21-Widget-" + Config.WidgetMode); }
-        Config.DockPos = Settings.Positions[1];
+        Config.DockPos = Edges[1];
         Apply();
         if (AnyWidget) { Shot(widgets.First().W, "V21-Widget-Topo-" + Config.WidgetMode); }
-        Config.DockPos = Settings.Positions[3];
+        Config.DockPos = Edges[3];
         Apply();
         Shot(DockWindow.W, "V21-Barra");
-        await CheckPreview();
-        await CheckDesktop();
+        await CheckBarPreview();
+        await CheckOverlay();
         Check(Config.Bar && Config.Pins.Count == 2 && barItems.Count == 2, "Importação segura dos fixados");
         var screen = System.Windows.Forms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(DockWindow.W).Handle);
         // Screen packs edge and slot as edge × Desktop.Slots + slot index, for the dock's current
         // monitor.
-        Config.Screen = EdgeId(DockWindow.Side) * Desktop.Slots + (uint)Placement(screen.Bounds, barItems.Count).Index;
+        Config.Screen = (int)(EdgeId(DockWindow.Side) * Desktop.Slots + (uint)Placement(screen.Bounds, barItems.Count).Index);
         Config.DockOpacity = 150;
         Config.DockScale = 170;
         Config.Curve = 120;
-        Config.Mirror = 0;
+        Config.Mirror = false;
         Config.Presence = 120;
         Config.FrostOpacity = 140;
         Config.WidgetOpacity = 130;
@@ -616,13 +616,13 @@ partial class Shield
         Config.BarMotion = false;
         Config.ProStats = true;
         Config.Fps = true;
-        Config.Wide = 0;
-        Config.Align = 100;
+        Config.Wide = false;
+        Config.Align = "Fim";
         Config.Gap = 120;
         Config.Inset = 18;
         Config.Height = 86;
         Config.DockEffect = Settings.Effects[0];
-        Config.Glass = false;
+        Config.Glass = 0;
         Apply();
         var rect = Placement(screen.Bounds, barItems.Count).Rect;
         // Position and size must match Placement within 2 units on each side.
@@ -630,7 +630,7 @@ partial class Shield
             Math.Abs(DockWindow.W.ActualWidth - rect.Width) < 2 && Math.Abs(DockWindow.W.ActualHeight - rect.Height) < 2, "Layout independente da barra nativa");
         Shot(DockWindow.W, "V21-Barra-Ajustes");
         Config.DockEffect = Settings.Effects[1];
-        Config.Glass = true;
+        Config.Glass = 1;
         Config.Accent = "#244BFF";
         Config.ProStats = !Config.ProStats;
         Apply();
@@ -641,7 +641,7 @@ partial class Shield
         Config.Accent = "#F51837";
         Config.ProStats = !Config.ProStats;
         Config.DockEffect = Settings.Effects[0];
-        Config.Glass = false;
+        Config.Glass = 0;
         Apply();
         var view = views.First(t => t.A.Selected);
         var node = (System.Windows.FrameworkElement)views.First(t => !t.A.Selected).D;
@@ -655,7 +655,7 @@ partial class Shield
             Native.WindowMessage.Resume, IntPtr.Zero, IntPtr.Zero);
         Paint();
         Reindex();
-        Config.DockPos = Settings.Positions[2];
+        Config.DockPos = Edges[2];
         Apply();
         foreach (var d in widgets.Where(t => !t.Fixed).Select(t => t.Snap))
         {
@@ -695,7 +695,7 @@ partial class Shield
     /// query, restores the earlier foreground window and moves the cursor to 0,0 before checking
     /// that the preview left no selection.
     /// </summary>
-    async System.Threading.Tasks.Task CheckPreview()
+    async System.Threading.Tasks.Task CheckBarPreview()
     {
         var a = Entries().FirstOrDefault();
         Config.Previews = true;
@@ -720,7 +720,7 @@ partial class Shield
     /// are top-level windows without a parent or child style. It then pins two items, previews a
     /// folder and checks its styles and removal.
     /// </summary>
-    async System.Threading.Tasks.Task CheckDesktop()
+    async System.Threading.Tasks.Task CheckOverlay()
     {
         Dim();
         await System.Threading.Tasks.Task.Delay(1000);

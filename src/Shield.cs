@@ -67,7 +67,7 @@ bool busy,paused;TextBlock detail,thermal;DateTime lastCheck;Window previewWindo
 HwndSource source;int keyId=0x464F52;Window search;TextBox input;Action refresh;ListBox results;CancellationTokenSource query;
 bool menuOpen;
 TextBlock status;CancellationTokenSource scan;int generation;DispatcherTimer update;bool changing;int missed;
-Settings cfg;Window main;ImageSource logo;bool offer,bench,test,isolated,exiting,restart;static string work;
+Settings Config;Window main;ImageSource logo;bool offer,bench,test,isolated,exiting,restart;static string work;
 string setupProbe;EventWaitHandle setupExit;RegisteredWaitHandle setupListener;string styleKey,barKey,widgetKey;
 Forms.NotifyIcon tray;EventWaitHandle wake;RegisteredWaitHandle listener;Window trayWindow;
 /// <summary>
@@ -95,12 +95,12 @@ FrameworkElement TrayPicture(string label){
   ||label.StartsWith(x.Name+" ",StringComparison.OrdinalIgnoreCase)))
   .OrderByDescending(x=>x.Name.Length).FirstOrDefault();
  if(indexed!=null)return Picture(indexed,21);
- string pinned=cfg.Pins.FirstOrDefault(p=>string.Equals(Path.GetFileNameWithoutExtension(p),label,StringComparison.OrdinalIgnoreCase));
+ string pinned=Config.Pins.FirstOrDefault(p=>string.Equals(Path.GetFileNameWithoutExtension(p),label,StringComparison.OrdinalIgnoreCase));
  if(pinned!=null)return Picture(GetEntry(pinned),21);
  // GetNextTextElement takes the first whole text element rather than the first char, so a
  // surrogate pair or combining sequence is never split.
  string first=Globalization.StringInfo.GetNextTextElement(label);
- TextBlock letter=T(first.ToUpperInvariant(),12,true);
+ TextBlock letter=CreateText(first.ToUpperInvariant(),12,true);
  letter.HorizontalAlignment=HorizontalAlignment.Center;letter.VerticalAlignment=VerticalAlignment.Center;
  // The badge is a fixed 23-by-23 square, sized close to the 21 and 22 pixel pictures returned
  // above.
@@ -115,7 +115,7 @@ Button BackgroundTile(NotificationArea.Entry icon,Action<NotificationArea.Entry>
  string label=TrayLabel(icon.Name).Trim();
  DockPanel content=new DockPanel();
  var picture=TrayPicture(label);picture.Margin=new Thickness(0,0,9,0);Docked(content,picture,Wpf.Dock.Left);
- TextBlock title=T(label,12,true);title.TextTrimming=TextTrimming.CharacterEllipsis;title.VerticalAlignment=VerticalAlignment.Center;
+ TextBlock title=CreateText(label,12,true);title.TextTrimming=TextTrimming.CharacterEllipsis;title.VerticalAlignment=VerticalAlignment.Center;
  // count is captured by the click handler and updated in PreviewMouseLeftButtonDown, which runs
  // before Click, so it holds the current press's ClickCount.
  Add(content,title);int count=1;
@@ -125,7 +125,7 @@ Button BackgroundTile(NotificationArea.Entry icon,Action<NotificationArea.Entry>
    if(NotificationArea.Click(icon,false,count==2)){if(count==2)CloseBackground();return;}
   }catch(Exception x){Settings.Log("Bandeja: "+x.GetType().Name);}
   hint.Text="A lista mudou. Atualize e tente novamente.";},panel,null,9,9,7);
- button.HorizontalContentAlignment=HorizontalAlignment.Stretch;button.Margin=M(2,2);button.ToolTip=icon.Name;
+ button.HorizontalContentAlignment=HorizontalAlignment.Stretch;button.Margin=SymmetricThickness(2,2);button.ToolTip=icon.Name;
  button.Focusable=true;button.PreviewMouseLeftButtonDown+=(s,e)=>count=e.ClickCount;
  // The right button's down press is marked handled, so the options callback runs only once, on
  // release.
@@ -157,10 +157,10 @@ async void TrayCommand(NotificationArea.Entry icon,bool exitMenu){
 /// false opens the app and true asks for exit through its menu.
 /// </summary>
 StackPanel TrayActions(NotificationArea.Entry icon,Action back,Action<bool> send){
- var box=new StackPanel{Margin=M(2,4)};
- var row=new DockPanel{Margin=M(8,5)};var picture=TrayPicture(TrayLabel(icon.Name).Trim());
+ var box=new StackPanel{Margin=SymmetricThickness(2,4)};
+ var row=new DockPanel{Margin=SymmetricThickness(8,5)};var picture=TrayPicture(TrayLabel(icon.Name).Trim());
  picture.Margin=new Thickness(0,0,10,0);Docked(row,picture,Wpf.Dock.Left);
- var name=T(TrayLabel(icon.Name),14,true);name.TextTrimming=TextTrimming.CharacterEllipsis;
+ var name=CreateText(TrayLabel(icon.Name),14,true);name.TextTrimming=TextTrimming.CharacterEllipsis;
  Add(row,name);
  Add(box,row,Rule(),Item("\uE8A7","Abrir",()=>send(false)));
  // The app's own tray entry is recognised by an exact case-insensitive name and gets direct
@@ -183,10 +183,10 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
  if(backgroundWindow==null||!backgroundWindow.IsVisible||refresh){
   Dismiss(ref backgroundWindow);Window panel=null;
   Action reshow=()=>BackgroundApps(anchorButton);
-  var box=new StackPanel();Add(box,Crumb("Aplicativos em segundo plano","Voltar",()=>{Dismiss(ref panel);Settings();}));
+  var box=new StackPanel();Add(box,Crumb("Aplicativos em segundo plano","Voltar",()=>{Dismiss(ref panel);OpenMain();}));
   var tools=new Grid();tools.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});
   tools.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
-  var hint=T("",11,false,muted);
+  var hint=CreateText("",11,false,muted);
   var search=Input("Pesquisar aplicativos","");
   // seenSearch counts render passes, first is the tile that receives focus, and reorder is the
   // tile being dragged (null when no drag is active).
@@ -196,7 +196,7 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
   // runs once at build time, on every search change and from the watch callback.
   Action render=()=>{
    int current=Interlocked.Increment(ref seenSearch);string term=search.Text.Trim().ToLowerInvariant();
-   box.Children.Clear();Add(box,Crumb("Aplicativos em segundo plano","Voltar",()=>{Dismiss(ref panel);Settings();}));
+   box.Children.Clear();Add(box,Crumb("Aplicativos em segundo plano","Voltar",()=>{Dismiss(ref panel);OpenMain();}));
    box.Children.Add(tools);
    // Drag reordering needs a drop position. Do not recreate the whole list on
    // every search keystroke while it is active.
@@ -216,13 +216,13 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
    first=null;
    // movable holds entry Index values and stays empty unless sorted is true.
    HashSet<int> movable=new HashSet<int>(shown.Where(e=>e.CanMove&&sorted).Select(e=>e.Index));
-   if(shown.Count==0)Add(box,Row(searchMsg(living,term),Glyph("\uE721",12,muted),null));
+   if(shown.Count==0)Add(box,Row(searchMsg(living,term),CreateIcon("\uE721",12,muted),null));
    else if(sorted)foreach(var entry in shown){
     Button active=null;DockPanel row=null;
     active=BackgroundTile(entry,o=>{Dismiss(ref panel);TrayDetails(o,()=>BackgroundApps(anchorButton),()=>Dismiss(ref backgroundWindow));},hint);
     row=new DockPanel();
     var handle=new Border{Width=44,Height=40,Background=Brushes.Transparent,Cursor=Cursors.SizeNS,
-     ToolTip="Arraste para reordenar",Child=Glyph("\uE76F",12,muted)};
+     ToolTip="Arraste para reordenar",Child=CreateIcon("\uE76F",12,muted)};
     AutomationProperties.SetName(handle,"Reordenar "+TrayLabel(entry.Name));handle.Focusable=true;
     int sourceIndex=entry.Index;
     // Pressing the handle stores the dragged tile in reorder and captures the mouse, so the
@@ -251,8 +251,8 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
     for(int modeButton=0;modeButton<2;modeButton++){
      bool up2=modeButton==0;
      var arrows=new StackPanel{Orientation=Wpf.Orientation.Horizontal};
-     arrows.Children.Add(Glyph("\uE76F",12,muted));arrows.Children.Add(Glyph(up2?"\uE70E":"\uE70D",12,muted));
-     var option=new Button{Width=92,Height=36,Margin=M(2,0),Padding=new Thickness(8,6,8,6),Background=Brushes.Transparent,
+     arrows.Children.Add(CreateIcon("\uE76F",12,muted));arrows.Children.Add(CreateIcon(up2?"\uE70E":"\uE70D",12,muted));
+     var option=new Button{Width=92,Height=36,Margin=SymmetricThickness(2,0),Padding=new Thickness(8,6,8,6),Background=Brushes.Transparent,
       BorderBrush=line,BorderThickness=new Thickness(1),Foreground=fg,Content=arrows,
       ToolTip=up2?"Mover para cima":"Mover para baixo",
       IsEnabled=movable.Contains(sorted?entry.Index:living.IndexOf(entry))};
@@ -293,9 +293,9 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
   NotificationArea.Watch(watch);render();
    panel=new Window{Width=352,Height=676,WindowStyle=WindowStyle.None,ResizeMode=ResizeMode.NoResize,ShowInTaskbar=false,Topmost=true,
     AllowsTransparency=true,Background=Brushes.Transparent,FlowDirection=Language.Direction(),
-    Content=new Border{Background=bg,BorderBrush=line,BorderThickness=new Thickness(1),Padding=M(20,18),Child=Scroll(box)}};
+    Content=new Border{Background=bg,BorderBrush=line,BorderThickness=new Thickness(1),Padding=SymmetricThickness(20,18),Child=Scroll(box)}};
    SetSystemMenu(panel);
-   BackgroundWindow(panel,ignored=>{Dismiss(ref panel);Settings();});
+   BackgroundWindow(panel,ignored=>{Dismiss(ref panel);OpenMain();});
    // Unwatching on close stops notifications from reaching a closed panel. backgroundWindow is
    // cleared only while it still refers to this panel, so a newer panel stays tracked.
    panel.Closed+=(s,e)=>{NotificationArea.Unwatch(watch);if(ReferenceEquals(panel,backgroundWindow))backgroundWindow=null;};
@@ -406,7 +406,7 @@ void ActivateTarget(Target t){
 /// the bar and repaints settings if the main window is visible.
 /// </summary>
 void MovePin(int i,int d){
- string v=cfg.Pins[i];cfg.Pins.RemoveAt(i);cfg.Pins.Insert(i+d,v);cfg.Save();BuildBar();
+ string v=Config.Pins[i];Config.Pins.RemoveAt(i);Config.Pins.Insert(i+d,v);Config.Save();BuildBar();
  if(main.IsVisible)Paint(false);
 }
 /// <summary>
@@ -416,7 +416,7 @@ void MovePin(int i,int d){
 void AddPin(){
  var dialog=new Forms.OpenFileDialog{Title="Fixar na Gaming Bar",
   Filter="Aplicativos e atalhos|*.exe;*.lnk;*.url|Todos os arquivos|*.*",DereferenceLinks=false};
- using(dialog)if(dialog.ShowDialog()==Forms.DialogResult.OK&&!cfg.Pins.Contains(dialog.FileName)){
+ using(dialog)if(dialog.ShowDialog()==Forms.DialogResult.OK&&!Config.Pins.Contains(dialog.FileName)){
   var entry=Catalog.Local(dialog.FileName);if(entry!=null)Pin(entry);
  }
 }
@@ -500,16 +500,16 @@ async Task VerifySearch(){
  // Each result is selected in the result list and its image is painted at every
  // hover size, without launching anything.
  for(int persistentIndex=0;persistentIndex<index.Length;persistentIndex++){
-  results.SelectedIndex=persistentIndex;Settings();image.Dispatcher.Invoke(()=>{},System.Windows.Threading.DispatcherPriority.Render);
-  // Enumerable.Range(0,cfg.Resize) yields 0 to Resize−1, so a Resize of 0 paints nothing; the
+  results.SelectedIndex=persistentIndex;Paint();image.Dispatcher.Invoke(()=>{},System.Windows.Threading.DispatcherPriority.Render);
+  // Enumerable.Range(0,Config.Resize) yields 0 to Resize−1, so a Resize of 0 paints nothing; the
   // original value is restored after each entry.
-  int[] candidates=Enumerable.Range(0,cfg.Resize).ToArray();
-  int original=cfg.Resize;
+  int[] candidates=Enumerable.Range(0,Config.Resize).ToArray();
+  int original=Config.Resize;
   foreach(int candidate in candidates){
-   cfg.Resize=candidate;PaintImage();
+   Config.Resize=candidate;PaintImage();
    BenchLog("search "+persistentIndex+" image "+index[persistentIndex].Name+" hover "+candidate+" painted "+(image.Source!=null));
   }
-  cfg.Resize=original;PaintImage();
+  Config.Resize=original;PaintImage();
  }
 }
 /// <summary>
@@ -520,12 +520,12 @@ async Task VerifySearch(){
 async Task VerifyThemes(){
   string code=File.ReadAllText(Catalog.File);
  Theme[] themes={Theme.Dark,Theme.Light};foreach(Theme choice in themes){
-   cfg.Theme=choice;Palette();
+   Config.Theme=choice;Palette();
   if(Palette()!="#809C339627136CB618B1C702A330045614D90BED42A9A4C74F0D817D8142845A")throw new Exception("Tema "+choice+" inválido");
   if(main.IsLoaded){
    // The normal lifecycle has only one size/customization route. Switching
    // from Large through Balanced to Small must also use that same route.
-   cfg.Size=Size.Large;cfg.BarSize=37;BuildUi();cfg.Size=Size.Medium;cfg.BarSize=24;BuildUi();BuildBar();
+   Config.Size=37;Apply();Config.Size=24;Apply();BuildBar();
    DrawWidgets();DrawBar();
   }
   // Throws when the catalog file lacks the current palette text or "0.50", or contains the
@@ -535,8 +535,8 @@ async Task VerifyThemes(){
  }
  // Restores the dark theme. When the main window is visible it waits 13 s, then rebuilds the UI
  // and settings.
- cfg.Theme=Theme.Dark;Palette();
+ Config.Theme=Theme.Dark;Palette();
  if(main.IsVisible){await Task.Delay(13000);
-  BuildUi();Settings(false);}
+  Apply();Paint(false);}
 }
 }

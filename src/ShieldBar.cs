@@ -46,7 +46,7 @@ partial class Shield {
     Button explorerB = Tile(model, col, Picture(explorerEntry, icon), explorerEntry.Name, () => Open(explorerEntry, false));
     // Marking the event handled keeps it from bubbling to the window's right-click handler from
     // BuildBar, which would open DockMenu instead of the app menu.
-    explorerB.MouseRightButtonUp += (s, e) => { e.Handled = true; AppMenu(explorerB, explorerEntry); };
+    explorerB.MouseRightButtonUp += (s, e) => { e.Handled = true; AppMenu(explorerB, explorerEntry, targets.FirstOrDefault(t => TargetMatchesPath(t, explorer))); };
     apps.Children.Add(explorerB);
     if (!glass && !cloud && !compact && !round) apps.Children.Add(Rule(!col));
     // d.Apps is an inner stack nested in apps, so FillApps can refill the running apps later
