@@ -33,6 +33,23 @@ internal static partial class Native {
 
     internal struct Styles { public long Style, Extended; }
 
+    [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr h, uint msg, IntPtr wParam, IntPtr lParam);
+
+    /// <summary>A window handle that HandleMessage sends to.</summary>
+    internal struct Window { public IntPtr Handle; public Window(IntPtr h) { Handle = h; } }
+
+    /// <summary>A drag is a mouse move with the left button down (WM_MOUSEMOVE, MK_LBUTTON); Resume is its release (WM_LBUTTONUP).</summary>
+    internal enum WindowMessage : uint { Dragging = 0x200, Resume = 0x202 }
+    internal enum DragFlag { Cursor = 1 }
+
+    /// <summary>MAKELPARAM of the point: x in the low word, y in the high word.</summary>
+    internal static IntPtr Pack(Point p) { return new IntPtr(((int)p.Y << 16) | ((int)p.X & 0xFFFF)); }
+
+    internal static IntPtr HandleMessage(Window w, WindowMessage msg, IntPtr wParam, IntPtr lParam) { return SendMessage(w.Handle, (uint)msg, wParam, lParam); }
+
+    /// <summary>A message left to default handling answers 0.</summary>
+    internal static bool IsCallbackSafe(IntPtr result) { return result == IntPtr.Zero; }
+
     /// <summary>
     /// Reads GWL_STYLE (-16) and GWL_EXSTYLE (-20) of the window.
     /// </summary>

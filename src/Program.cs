@@ -1,6 +1,6 @@
 /*
  * Runs built-in diagnostics on the launcher's own state. Bench applies a fixed series of profile,
- * model and mode changes and times each phase with Period, which samples the process once a second
+ * model and mode changes and times each phase with BenchPeriod, which samples the process once a second
  * and reports its CPU share and working set. SelfTest has two branches: when not isolated it
  * drives pinning, reordering, favourites and search through the live UI; when isolated it checks
  * search matching, index watching and game-library parsing against fixture files. Both branches

@@ -17,7 +17,7 @@ partial class Shield : Application {
         // Polls every 200 ms for at most 90 rounds (18 seconds) while a change is in progress or
         // there are no results yet, then goes on regardless.
         for (int i = 0; i < 90 && (changing || results.Items.Count == 0); i++) await Task.Delay(200);
-        Check(search != null && search.IsVisible && !main.IsVisible && DockWindow.IsVisible, "Search visible on startup / bar / panel hidden");
+        Check(search != null && search.IsVisible && !main.IsVisible && DockWindow.W.IsVisible, "Search visible on startup / bar / panel hidden");
         Check(index.Length >= 20, state);
         Report("Hotkey " + effective);
         Check(results.Items.Count > 0, "Results");
@@ -31,7 +31,7 @@ partial class Shield : Application {
         Report("Game entries " + index.Count(x => x.Kind == "Jogos") + " Steam " + index.Count(x => x.Path.StartsWith("steam://")) + " Epic " + index.Count(x => x.Path.StartsWith("com.epicgames.launcher:")));
         await VerifySearch();
         CloseSearch();
-        await CheckDocks();
+        await AcceptanceTestRun();
         OpenMain();
         await Task.Delay(300);
         Shot(main, "Panel");
@@ -86,7 +86,7 @@ partial class Shield : Application {
     async Task CheckPreview() {
         var target = new[] {
             new Target { H = new WindowInteropHelper(main).Handle, Id = ownProcessId, Title = main.Title, Path = Exe },
-            new Target { H = new WindowInteropHelper(DockWindow).Handle, Id = ownProcessId, Title = DockWindow.Title, Path = Exe }
+            new Target { H = new WindowInteropHelper(DockWindow).Handle, Id = ownProcessId, Title = DockWindow.W.Title, Path = Exe }
         };
         Check(SameApp(target, Exe.ToLowerInvariant()).Length == 2, "Grouped windows");
         // An 800×600 source in a 180×100 box is bound by height, which gives a width of about 133

@@ -235,7 +235,7 @@ internal partial class Shield:Application{
  }
  void FillApps(DockView d,string model,bool col,bool preview){
   StackPanel p=d.Apps;
-  p.Children.Clear();
+  p.Children.Clear();d.Items.Clear();
   // The cast applies after division: a 1920-wide area with s 20 and Gap 4 gives (int)53.3-9=44,
   // clamped to 12.
   int s=IconSize(model),em=(int)((col?DockArea(d.Monitor).Height:DockArea(d.Monitor).Width)/(s+12+Config.Gap))-9;
@@ -265,7 +265,7 @@ internal partial class Shield:Application{
     DragPin(b,pin);
     b.MouseRightButtonUp+=delegate{Focus();anchor=b;AppMenu(b,x,t);};
    }
-   Add(p,b);
+   Add(p,b);d.Items.Add((x,b));
   }
   if(preview)return;
   // Unpinned windows are grouped by executable name, and each group keeps its shortest title. They

@@ -216,7 +216,7 @@ internal partial class Shield : System.Windows.Application {
     {
         // Matches by executable path without regard to case, so every window of the same program
         // is shown.
-        return all.Where(x => string.Equals(x.Path, path, StringComparison.OrdinalIgnoreCase)).ToArray();
+        return all.Where(x => TargetMatchesPath(x, path)).ToArray();
     }
 
     /// <summary>

@@ -243,8 +243,8 @@ partial class Shield
         SyncWin();
         InitPerformance();
         InitBar();
-        // Calls Increment every 1800 ms until the Exit handler stops the timer.
-        update = Timer(1800, Increment);
+        // Calls ApplyChanges every 1800 ms until the Exit handler stops the timer.
+        update = Timer(1800, ApplyChanges);
         update.Start();
         // Tries the configured hotkey, then Ctrl+Alt+Space. Benchmark runs register none, and
         // failure of both is only logged.
@@ -290,7 +290,7 @@ partial class Shield
         BuildBar();
         Widgets();
         Reindex();
-        if (bench) { Benchmark(); return; }
+        if (bench) { Bench(); return; }
         if (!login || !Config.Minimized) { Search(); }
         if (test) { Verify(); }
     }
@@ -437,7 +437,7 @@ partial class Shield
         s.source.AddHook(s.hook);
         s.registered = SHAppBarMessage(ABM_NEW, ref s.data) != UIntPtr.Zero;
         if (!s.registered) { throw new InvalidOperationException("O Windows recusou a reserva para a barra."); }
-        d.W.Closed += (a, e) => ReleaseDock(d);
+        d.W.Closed += (a, e) => d.strip.Dispose();
     }
 
     /// <summary>
@@ -563,6 +563,12 @@ partial class Shield
     async void Verify()
     {
         await System.Threading.Tasks.Task.Delay(750);
+        // SelfTest runs first in both branches; an isolated run (--test) goes on with Autodiagnose,
+        // which answers a waiting setup probe, and the others with Themes and AcceptanceTestRun.
+        await SelfTest();
+        if (isolated) { Autodiagnose(); return; }
+        await Themes();
+        await AcceptanceTestRun();
         // An empty Invoke at Render priority waits until pending layout and rendering have run, so
         // the first screenshot shows the drawn window.
         Dispatcher.Invoke(new Action(() => { }), System.Windows.Threading.DispatcherPriority.Render);
@@ -643,8 +649,8 @@ partial class Shield
         Config.DockEffect = Settings.Effects[0];
         Config.Glass = 0;
         Apply();
-        var view = views.First(t => t.A.Selected);
-        var node = (System.Windows.FrameworkElement)views.First(t => !t.A.Selected).D;
+        var view = barItems.First();
+        var node = (System.Windows.FrameworkElement)barItems.Last().B;
         // Simulates a drag message aimed at the screen point of an unselected item. The drop state
         // must be set, and the Resume message then ends the drag.
         var h = Native.HandleMessage(new Native.Window(source.Handle),
@@ -706,13 +712,13 @@ partial class Shield
         if (a != null) { ShowPreview(a, barItems.First().B); }
         await System.Threading.Tasks.Task.Delay(540);
         if (previewWindow != null) { Shot(previewWindow, "V21-Prévia"); }
-        HidePreview();
+        ClosePreview();
         input.Text = "Zfa";
         Paint();
         await System.Threading.Tasks.Task.Delay(900);
         SetForegroundWindow(before);
         System.Windows.Forms.Cursor.Position = new System.Drawing.Point(0, 0);
-        if (panel != null) { Check(!panel.PointToClient(System.Windows.Forms.Cursor.Position).Equals((System.Drawing.Point)results.PointFromScreen(default)), "Prévia não seleciona itens"); }
+        if (search != null) { Check(!search.PointFromScreen(new System.Windows.Point(System.Windows.Forms.Cursor.Position.X, System.Windows.Forms.Cursor.Position.Y)).Equals(results.PointFromScreen(default)), "Prévia não seleciona itens"); }
     }
 
     /// <summary>
@@ -759,7 +765,7 @@ partial class Shield
             (Native.Of(backgroundWindow.Handle).Extended & Native.ExtendedStyles.Noactivate) != 0 &&
             (Native.Of(backgroundWindow.Handle).Extended & Native.ExtendedStyles.Transparent) != 0,
             "Prévia sem moldura ou borda clicável, nem coroa da barra");
-        HidePreview();
+        ClosePreview();
         await System.Threading.Tasks.Task.Delay(180);
         Check(backgroundWindow == null, "Restauração da prévia");
         Shot(DockWindow.W, "Final-Barra");

@@ -61,13 +61,13 @@ Window backgroundWindow;int trayRevision;
 /// becomes stale and cannot reopen a panel the user just closed.
 /// </summary>
 void CloseBackground(){trayRevision++;Dismiss(ref backgroundWindow);}
-StackPanel body;ScrollViewer scroll;bool large,dragging;DispatcherTimer windowsTimer,leaseTimer;Process pm;uint pmPid;DateTime retryPm,latest;
+StackPanel body;ScrollViewer scroll;bool large,dragging;DispatcherTimer windowsTimer,leaseTimer;Process presentMon;uint pmPid;DateTime retryPm,latest;
 GlobalSystemMediaTransportControlsSessionManager manager;GlobalSystemMediaTransportControlsSession session;TextBlock track,artist;Image cover;StackPanel controls;Border progress;bool mediaBusy,denied;string trackKey;ulong prevIdle,prevTotal;DispatcherTimer samples,slow,quiet;
 bool busy,paused;TextBlock detail,thermal;DateTime lastCheck;Window previewWindow;DispatcherTimer previewWait,previewExit;Button anchor;Window ripple;
 HwndSource source;int keyId=0x464F52;Window search;TextBox input;Action refresh;ListBox results;CancellationTokenSource query;
 bool menuOpen;
 TextBlock status;CancellationTokenSource scan;int generation;DispatcherTimer update;bool changing;int missed;
-Settings Config;Window main;ImageSource logo;bool offer,bench,test,isolated,exiting,restart;static string work;
+internal Settings Config;Window main;ImageSource logo;bool offer,bench,test,isolated,exiting,restart;static string work;
 string setupProbe;EventWaitHandle setupExit;RegisteredWaitHandle setupListener;string styleKey,barKey,widgetKey;
 Forms.NotifyIcon tray;EventWaitHandle wake;RegisteredWaitHandle listener;Window trayWindow;
 /// <summary>
@@ -378,7 +378,7 @@ List<Target> WindowsList(){
  var all=new List<Target>();
  EnumWindows((h,p)=>{
   uint pid;GetWindowThreadProcessId(h,out pid);
-  if(pid==own||!IsWindowVisible(h)||GetWindow(h,4)!=IntPtr.Zero)return true;
+  if(pid==ownProcessId||!IsWindowVisible(h)||GetWindow(h,4)!=IntPtr.Zero)return true;
   int cloaked;if(DwmGetWindowAttribute(h,14,out cloaked,4)==0&&cloaked!=0)return true;
   var text=new StringBuilder(256);
   if(GetWindowText(h,text,256)==0||text.ToString()=="Program Manager")return true;
@@ -458,8 +458,8 @@ async Task Period(string title,int count,Action<int> workItem){
    // base of 100.
    workItem(100+(i*offset)%start+Math.Abs(step+1)*i);
    if(draw){
-    int sleep=states!=null&&!Remaining().IsCompleted?250:220;
-    if(states!=null){
+    int sleep=waiting!=null&&!Remaining().IsCompleted?250:220;
+    if(waiting!=null){
      await Task.Delay(sleep);if(!Remaining().IsCompleted)await Task.Delay(sleep);
      if(!await QueueNext())await Task.Delay(sleep);
     }else await Task.Delay(sleep);
@@ -526,7 +526,7 @@ async Task VerifyThemes(){
    // The normal lifecycle has only one size/customization route. Switching
    // from Large through Balanced to Small must also use that same route.
    Config.Size=37;Apply();Config.Size=24;Apply();BuildBar();
-   DrawWidgets();DrawBar();
+   Widgets();BuildBar();
   }
   // Throws when the catalog file lacks the current palette text or "0.50", or contains the
   // REMIX_PACKAGE marker.

@@ -190,7 +190,7 @@ partial class Shield {
   /// <summary>
   /// DockWindow and running look only at the first dock and are null when no dock exists.
   /// </summary>
-  Window DockWindow => docks.Count == 0 ? null : docks[0].W;
+  DockView DockWindow => docks.Count == 0 ? null : docks[0];
   StackPanel running => docks.Count == 0 ? null : docks[0].Apps;
 
   /// <summary>
@@ -328,7 +328,7 @@ partial class Shield {
       foreach (int n in Enumerable.Range(0, screens.Length).Where(include)) {
         Window w = Frame("Shield • " + Config.Model, false, false, Config.Glass != 0 && (Config.Model == Models[2] || Config.Model == Models[6]));
         // Two scale factors multiply, so 100 and 125 give 1.25.
-        DockView d = new DockView { W = w, Monitor = n, Scale = Config.Zoom * Config.DockScale / 10000.0 };
+        DockView d = new DockView { W = w, Monitor = n, Scale = Config.Zoom * Config.DockScale / 10000.0, Side = Config.DockPos };
         w.Topmost = (Config.Top || replacing || Config.Hide) && !test;
         d.Delay = Timer(1250, () => SetHidden(d));
         d.EdgeTimer = Timer(100, () => WatchEdge(d));
