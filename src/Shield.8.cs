@@ -413,13 +413,13 @@ partial class Shield:Application
     static Target FirstTargetInGroup(IGrouping<string,Target> g) { return g.First(); }
 
     /// <summary>
-    /// CommandMedia gets -1, 0 or 1 for previous, play/pause and next.
+    /// SendMediaCommand gets -1, 0 or 1 for previous, play/pause and next.
     /// </summary>
-    void PreviousTrack() { CommandMedia(-1); }
+    void PreviousTrack() { SendMediaCommand(-1); }
 
-    void PlayPauseMedia() { CommandMedia(0); }
+    void PlayPauseMedia() { SendMediaCommand(0); }
 
-    void NextTrack() { CommandMedia(1); }
+    void NextTrack() { SendMediaCommand(1); }
 
     /// <summary>
     /// An empty Path marks a target without a path.
