@@ -255,7 +255,7 @@ internal partial class Shield : Application
         StopFps();
     }
 
-    async void HardwarePoller()
+    async Task HardwarePoller()
     {
         // Runs at most once every 5 seconds, and never while a previous run still holds busy.
         if (busy || (DateTime.UtcNow - lastCheck).TotalSeconds < 5d)

@@ -90,14 +90,12 @@ internal partial class Shield : System.Windows.Application {
     }
 
     /// <summary>
-    /// Both queries run off the UI thread, one after the other; after each await the code is back
-    /// on the calling context, where it writes the fields and labels.
+    /// HardwarePoller reads disk, GPU and temperature off the UI thread and refreshes the meters;
+    /// after the await the code is back on the calling context, where it writes the labels.
     /// </summary>
     async void Hardware()
     {
-        gpu = await System.Threading.Tasks.Task.Run(() => Wmi("root\\CIMV2", "SELECT Name, UtilizationPercentage FROM Win32_PerfFormattedData_GPUPerformanceCounters_GPUEngine", "UtilizationPercentage", true));
-        // The raw reading is in tenths of a kelvin: 3032 becomes 303.2 − 273.15 = 30.05 °C.
-        temp = await System.Threading.Tasks.Task.Run(() => Wmi("root\\WMI", "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature", "CurrentTemperature") / 10.0 - 273.15);
+        await HardwarePoller();
         if (!IsPro || double.IsNaN(temp)) return;
         UpdateLabels();
         if (Config.GpuTemperature) {
