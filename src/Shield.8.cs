@@ -237,8 +237,8 @@ partial class Shield:Application
             }
         }
         Add(header,CreateText(name,12,true));Add(card,header,Rule(false),child);
-        // The scale handed to Surface is capped at the area width divided by 328.
-        Surface(w,card,18,Math.Min(area.Width/328,pos.Scale*Config.Zoom/100));
+        // Surface leaves the card at scale 1; FitWidget below applies the widget's scale once.
+        Surface(w,card,18,1);
         // A user close is cancelled and turned into hiding the widget. Widgets() removes a window
         // from the dictionary before closing it, and closes during exit are let through. The hide
         // is dispatched after the closing event finishes.
