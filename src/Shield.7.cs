@@ -567,8 +567,15 @@ partial class Shield
         // which answers a waiting setup probe, and the others with Themes and AcceptanceTestRun.
         await SelfTest();
         if (isolated) { Autodiagnose(); return; }
+        // OpenMain closes the search and shows the main window: Themes measures that window and
+        // AcceptanceTestRun starts without a search.
+        OpenMain();
         await Themes();
         await AcceptanceTestRun();
+        // Themes left themes[0]; the V21 steps start from Automático with the search open.
+        Config.Theme = "Automático";
+        Apply();
+        Search();
         // An empty Invoke at Render priority waits until pending layout and rendering have run, so
         // the first screenshot shows the drawn window.
         Dispatcher.Invoke(new Action(() => { }), System.Windows.Threading.DispatcherPriority.Render);
