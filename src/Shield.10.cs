@@ -433,9 +433,10 @@ internal partial class Shield : Application
                 string icon = label == "Favoritos" ? "\uE734" : label == "Recentes" ? "\uE81C" : label == "Frequentes" ? "\uE9D9" : "\uE80A";
                 Add(p, Host.Item(icon, label, () =>
                 {
+                    // Cleared first: the box's TextChanged resets Host.mode.
+                    edit.Clear();
                     Host.mode = label == "Todos" ? "" : label;
                     Host.category = "Tudo";
-                    edit.Clear();
                     Host.refresh();
                 }, false));
             }

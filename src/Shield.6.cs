@@ -89,7 +89,7 @@ internal partial class Shield : Application {
         DockPanel foot = new DockPanel { Margin = SymmetricThickness(15, 6) };
         Docked(foot, CreateIcon("\uE945", 18, red), Dock.Left);
         Docked(foot, Tool("\uE713", "Configurações", delegate { CloseSearch(); OpenMain(); }, 16), Dock.Right);
-        var library = Pill("Biblioteca  ⌄", delegate { });
+        var library = Pill("Biblioteca  ⌄", delegate { new SearchContext { Host = this, footer = foot, edit = input }.ShowLibraryMenu(); });
         
         Docked(foot, library, Dock.Right);
         if (offer) Docked(foot, Pill("Configurar Gaming Bar", delegate { dockPage = "Integração"; Navigate("Gaming Bar"); }, true), Dock.Right);
