@@ -83,15 +83,16 @@ static class Catalog {
         return ranked.ThenBy(p => p.Value.Name, StringComparer.CurrentCultureIgnoreCase).Take(200).Select(p => p.Value).ToArray();
     }
 
-    // 3 for a match at the start, 2 at a word start, 1 inside a word, 0.5 for a word one typo
-    // away (terms of 4 or more letters), 0 for no match.
+    // 3 for a match at the start, 2 at a word start, 1 inside a word, 0.5 for a word, or the key
+    // from a word start on (so "wifi" meets "wi-fi"), one typo away (terms of 4 or more letters),
+    // 0 for no match.
     static double Score(string key, string term) {
         int at = key.IndexOf(term, StringComparison.Ordinal);
         if (at == 0) return 3;
         if (at > 0) return char.IsLetterOrDigit(key[at - 1]) ? 1 : 2;
         if (term.Length < 4) return 0;
         foreach (System.Text.RegularExpressions.Match w in Words.Matches(key))
-            if (Near(term, w.Value) || w.Length > term.Length && Near(term, w.Value.Substring(0, term.Length))) return 0.5;
+            if (Near(term, w.Value) || w.Length > term.Length && Near(term, w.Value.Substring(0, term.Length)) || Near(term, key.Substring(w.Index, Math.Min(term.Length + 1, key.Length - w.Index)))) return 0.5;
         return 0;
     }
 

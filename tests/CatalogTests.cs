@@ -30,9 +30,10 @@ public class CatalogTests
     [Test]
     public void AMisspeltOrTransposedTermStillFinds()
     {
-        var index = new[] { new Entry("Shield", "s", "Jogos"), new Entry("Bluetooth", "ms-settings:bluetooth", "Configurações"), new Entry("Shell", "x", "Jogos") };
+        var index = new[] { new Entry("Shield", "s", "Jogos"), new Entry("Bluetooth", "ms-settings:bluetooth", "Configurações"), new Entry("Shell", "x", "Jogos"), new Entry("Wi-Fi", "ms-settings:network-wifi", "Configurações") };
         CollectionAssert.AreEqual(new[] { "s" }, Find(index, "sheild", "Jogos"));
         CollectionAssert.AreEqual(new[] { "ms-settings:bluetooth" }, Find(index, "bluetooh", "Tudo"));
+        CollectionAssert.AreEqual(new[] { "ms-settings:network-wifi" }, Find(index, "wifi", "Tudo"));
         Assert.IsEmpty(Find(index, "zzz", "Tudo"));
     }
 
