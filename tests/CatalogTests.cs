@@ -48,6 +48,18 @@ public class CatalogTests
     }
 
     [Test]
+    public void ScanWalksSubfoldersSkipsHiddenFilesAndKindsEachEntry()
+    {
+        string sub = Path.Combine(root, "Sub"), picture = Path.Combine(sub, "foto.png"), game = Path.Combine(root, "Jogos", "jogo.exe"), hidden = Path.Combine(root, ".oculto.txt");
+        Directory.CreateDirectory(sub); Directory.CreateDirectory(Path.GetDirectoryName(game));
+        foreach (string file in new[] { picture, game, hidden }) File.WriteAllText(file, "");
+        File.SetAttributes(hidden, FileAttributes.Hidden);
+        var kinds = Catalog.Scan(new[] { root }, new string[0], CancellationToken.None, out _).ToDictionary(x => x.Path, x => x.Kind);
+        Assert.AreEqual(("Pastas", "Imagens", "Jogos", "Configurações"), (kinds[sub], kinds[picture], kinds[game], kinds["ms-settings:network-wifi"]));
+        Assert.IsFalse(kinds.ContainsKey(hidden));
+    }
+
+    [Test]
     public void EachStoreGivesItsGamesAndAPlainFolderNone()
     {
         Directory.CreateDirectory(Path.Combine(root, "steamapps"));
