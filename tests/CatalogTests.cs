@@ -30,9 +30,10 @@ public class CatalogTests
     [Test]
     public void AMisspeltOrTransposedTermStillFinds()
     {
-        var index = new[] { new Entry("Shield", "s", "Jogos"), new Entry("Bluetooth", "ms-settings:bluetooth", "Configurações"), new Entry("Shell", "x", "Jogos") };
+        var index = new[] { new Entry("Shield", "s", "Jogos"), new Entry("Bluetooth", "ms-settings:bluetooth", "Configurações"), new Entry("Shell", "x", "Jogos"), new Entry("Wi-Fi", "ms-settings:network-wifi", "Configurações") };
         CollectionAssert.AreEqual(new[] { "s" }, Find(index, "sheild", "Jogos"));
         CollectionAssert.AreEqual(new[] { "ms-settings:bluetooth" }, Find(index, "bluetooh", "Tudo"));
+        CollectionAssert.AreEqual(new[] { "ms-settings:network-wifi" }, Find(index, "wifi", "Tudo"));
         Assert.IsEmpty(Find(index, "zzz", "Tudo"));
     }
 
@@ -44,6 +45,18 @@ public class CatalogTests
         CollectionAssert.AreEqual(new[] { "c", "b", "a" }, Find(index, "nota", "Tudo", "", new[] { "c" }, use));
         CollectionAssert.AreEqual(new[] { "c" }, Find(index, "", "Tudo", "Favoritos", new[] { "c" }, use));
         CollectionAssert.AreEqual(new[] { "b" }, Find(index, "", "Tudo", "Frequentes", new[] { "c" }, use));
+    }
+
+    [Test]
+    public void ScanWalksSubfoldersSkipsHiddenFilesAndKindsEachEntry()
+    {
+        string sub = Path.Combine(root, "Sub"), picture = Path.Combine(sub, "foto.png"), game = Path.Combine(root, "Jogos", "jogo.exe"), hidden = Path.Combine(root, ".oculto.txt");
+        Directory.CreateDirectory(sub); Directory.CreateDirectory(Path.GetDirectoryName(game));
+        foreach (string file in new[] { picture, game, hidden }) File.WriteAllText(file, "");
+        File.SetAttributes(hidden, FileAttributes.Hidden);
+        var kinds = Catalog.Scan(new[] { root }, new string[0], CancellationToken.None, out _).ToDictionary(x => x.Path, x => x.Kind);
+        Assert.AreEqual(("Pastas", "Imagens", "Jogos", "Configurações"), (kinds[sub], kinds[picture], kinds[game], kinds["ms-settings:network-wifi"]));
+        Assert.IsFalse(kinds.ContainsKey(hidden));
     }
 
     [Test]
