@@ -187,7 +187,7 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
   var tools=new Grid();tools.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});
   tools.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
   var hint=CreateText("",11,false,muted);
-  var search=Input("Pesquisar aplicativos","");
+  var search=Input("Pesquisar aplicativos","");Grid.SetColumn(hint,1);Add(tools,search,hint);
   // seenSearch counts render passes, first is the tile that receives focus, and reorder is the
   // tile being dragged (null when no drag is active).
   int seenSearch=0;Button first=null,reorder=null;
