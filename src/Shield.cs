@@ -300,8 +300,9 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
    SetSystemMenu(panel);
    BackgroundWindow(panel,ignored=>{Dismiss(ref panel);OpenMain();});
    // Unwatching on close stops notifications from reaching a closed panel. backgroundWindow is
-   // cleared only while it still refers to this panel, so a newer panel stays tracked.
-   panel.Closed+=(s,e)=>{NotificationArea.Unwatch(watch);if(ReferenceEquals(panel,backgroundWindow))backgroundWindow=null;};
+   // cleared only while it still refers to this panel (the sender, as Dismiss has already nulled
+   // panel), so a newer panel stays tracked.
+   panel.Closed+=(s,e)=>{NotificationArea.Unwatch(watch);if(ReferenceEquals(s,backgroundWindow))backgroundWindow=null;};
    backgroundWindow=panel;
   panel.Show();panel.Activate();selection();
  }else if(!NotificationArea.Reopen(entries))backgroundWindow.Activate();
