@@ -223,7 +223,7 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
    else if(sorted)foreach(var entry in shown){
     Button active=null;DockPanel row=null;
     active=BackgroundTile(entry,o=>{Dismiss(ref panel);TrayDetails(o,()=>BackgroundApps(anchorButton),()=>Dismiss(ref backgroundWindow));},hint);
-    row=new DockPanel();
+    row=new DockPanel{DataContext=entry};
     var handle=new Border{Width=44,Height=40,Background=Brushes.Transparent,Cursor=Cursors.SizeNS,
      ToolTip="Arraste para reordenar",Child=CreateIcon("\uE76F",12,muted)};
     AutomationProperties.SetName(handle,"Reordenar "+TrayLabel(entry.Name));handle.Focusable=true;
@@ -232,11 +232,11 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
     // release is delivered back to this handle.
     handle.PreviewMouseLeftButtonDown+=(s,e)=>{reorder=active;active.Background=Brushes.Transparent;handle.CaptureMouse();};
     handle.PreviewMouseLeftButtonUp+=async(s,e)=>{if(reorder!=active)return;handle.ReleaseMouseCapture();reorder=null;
-     // Counts the tile rows that come before the dragged tile and passes that count to MoveAsync
-     // as the target position. On success the panel is rebuilt with refresh true.
-     int before=0;foreach(var child in box.Children){if(child is Button b&&ReferenceEquals(child,active))break;
-      if(child is Button||(child is DockPanel d&&d.Children.OfType<Button>().Any()))before++;}
-     if(await NotificationArea.MoveAsync(sourceIndex,before))BackgroundApps(anchorButton,true);};
+     // Passes the Order of the row under the pointer (a row's DataContext is its entry) to MoveAsync
+     // as the target position, or -1, which MoveAsync refuses, when no row is there. On success the
+     // panel is rebuilt with refresh true.
+     var over=box.Children.OfType<DockPanel>().Where(d=>new Rect(d.RenderSize).Contains(e.GetPosition(d))).Select(d=>d.DataContext as NotificationArea.Entry).FirstOrDefault(x=>x!=null);
+     if(await NotificationArea.MoveAsync(sourceIndex,over?.Order??-1))BackgroundApps(anchorButton,true);};
     // During a drag, entering another row resets every tile's background and tints the dragged
     // tile. The row's Tag remembers that tile so MouseLeave clears only the tint it set.
     row.MouseEnter+=(s,e)=>{if(reorder!=null&&reorder!=active)foreach(Button b in box.Children.OfType<Button>().Concat(box.Children.OfType<DockPanel>().SelectMany(p=>p.Children.OfType<Button>())))b.Background=this.panel;
