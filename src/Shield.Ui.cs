@@ -74,13 +74,13 @@ partial class Shield
         w.Content = new Border { Background = Config.Opacity < 100 ? Alpha(bg, Config.Opacity / 100.0) : bg, BorderBrush = line, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(radius < 0 ? Config.Radius : radius), Child = root };
     }
 
-    /// <summary>Centres the window across the area, with y the vertical fraction of the free space.</summary>
+    /// <summary>Centres the window (its own Width and Height where set) across the area, with y the vertical fraction of the free space.</summary>
     static void PlaceWindow(Window w, Rect area, double y)
     {
         FrameworkElement c = (FrameworkElement)w.Content;
         c.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-        w.Left = area.Left + (area.Width - c.DesiredSize.Width) / 2;
-        w.Top = area.Top + (area.Height - c.DesiredSize.Height) * y;
+        w.Left = area.Left + (area.Width - (double.IsNaN(w.Width) ? c.DesiredSize.Width : w.Width)) / 2;
+        w.Top = area.Top + (area.Height - (double.IsNaN(w.Height) ? c.DesiredSize.Height : w.Height)) * y;
     }
 
     void Present(Window w) { w.Show(); w.Activate(); Fade(w, 0, 1); }
