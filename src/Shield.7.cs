@@ -254,6 +254,10 @@ partial class Shield
             // Theme tracking is skipped in tests. The unconditional unsubscribe at exit is
             // harmless, since removing a handler that was never added has no effect.
             SystemEvents.UserPreferenceChanged += Preference;
+            // A second start sets eventName (Signal in Main); each signal opens the search, as a
+            // left click on the tray icon does.
+            wake = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, eventName);
+            listener = System.Threading.ThreadPool.RegisterWaitForSingleObject(wake, delegate { Dispatcher.BeginInvoke((Action)delegate { if (!exiting) { Search(); } }); }, null, -1, false);
         }
         Exit += delegate
         {
@@ -271,6 +275,8 @@ partial class Shield
             StopBar();
             StopPerformance();
             StopTray();
+            if (listener != null) { listener.Unregister(null); }
+            if (wake != null) { wake.Dispose(); }
             SystemEvents.UserPreferenceChanged -= Preference;
             Settings.Log("Saída");
         };
