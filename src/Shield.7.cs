@@ -420,30 +420,14 @@ partial class Shield
             edge = EdgeId(Config.DockPos)
         };
         s.source = System.Windows.Interop.HwndSource.FromHwnd(handle);
-        // A notification with lParam 13 only reveals the dock; lParam 1 reveals it and
-        // repositions. The busy flag is shared with Reserve: while it is set, neither path starts
-        // another positioning pass, so reentrant notifications do not recurse.
-        s.hook = (IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) =>
-        {
-            switch (lParam.ToInt32())
-            {
-                case 13:
-                    Reveal(d);
-                    break;
-                case 1:
-                    Reveal(d);
-                    if (s.busy) { break; }
-                    s.busy = true;
-                    try { Position(d); }
-                    finally { s.busy = false; }
-                    break;
-            }
-            return IntPtr.Zero;
-        };
+        // The shell's notifications (StripMessage, code in wParam) go to StripContext, which
+        // coalesces them into one reposition.
+        var context = new StripContext { DockStrip = s, Main2 = this, Dock = d };
+        s.hook = context.WindowProc;
         s.source.AddHook(s.hook);
         s.registered = SHAppBarMessage(ABM_NEW, ref s.data) != UIntPtr.Zero;
         if (!s.registered) { throw new InvalidOperationException("O Windows recusou a reserva para a barra."); }
-        d.W.Closed += (a, e) => d.strip.Dispose();
+        d.W.Closed += context.OnStripDisposed;
     }
 
     /// <summary>
