@@ -263,7 +263,7 @@ internal partial class Shield:Application{
    if(!preview){
     HoverWindows(b,t);
     DragPin(b,pin);
-    b.MouseRightButtonUp+=delegate{Focus();anchor=b;AppMenu(b,x,t);};
+    b.MouseRightButtonUp+=delegate(object o,MouseButtonEventArgs e){e.Handled=true;Focus();anchor=b;AppMenu(b,x,t);};
    }
    Add(p,b);d.Items.Add((x,b));
   }
@@ -279,7 +279,8 @@ internal partial class Shield:Application{
    Entry x=new Entry(target.Title,target.Path,"Aplicativos",null,null);
    var b=Tile(model,col,Picture(x,s),target.Title,delegate{ActivateTarget(target);},true);
    HoverWindows(b,target);
-   b.MouseRightButtonUp+=delegate{
+   b.MouseRightButtonUp+=delegate(object o,MouseButtonEventArgs e){
+    e.Handled=true;
     Focus();
     anchor=b;
     AppMenu(b,x,target);
