@@ -63,6 +63,7 @@ partial class Shield
     Window Frame(string title, bool activate, bool taskbar, bool blur)
     {
         Window w = new Window { Title = title, Icon = logo, WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent, ResizeMode = ResizeMode.NoResize, SizeToContent = SizeToContent.WidthAndHeight, ShowActivated = activate, ShowInTaskbar = taskbar, WindowStartupLocation = WindowStartupLocation.Manual, FlowDirection = Language.Direction() };
+        if (!taskbar) Auxiliary(w);
         if (blur) w.SourceInitialized += delegate { if (build >= 22000) { int backdrop = 3; DwmSetWindowAttribute(new WindowInteropHelper(w).Handle, 38, ref backdrop, 4); } };
         return w;
     }
