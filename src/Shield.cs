@@ -180,9 +180,9 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
  var entries=await NotificationArea.ReadAsync();
  // A dismissal during the await changes trayRevision, so the stale read is dropped.
  if(seen!=trayRevision)return;
- // The read becomes the cache, so a first render whose live read is still running lists it; an
- // empty read leaves the cache unchanged.
- if(entries.Count>0)TrayLive.Cached=entries;
+ // Until a live read has filled the cache, this read stands in for it, so a first render whose
+ // live read is still running lists the tray's icons.
+ TrayLive.Cached??=entries;
  if(backgroundWindow==null||!backgroundWindow.IsVisible||refresh){
   Dismiss(ref backgroundWindow);Window panel=null;
   Action reshow=()=>BackgroundApps(anchorButton);
