@@ -141,7 +141,8 @@ internal partial class Shield : Application {
         input.TextChanged += delegate {
             // Editing the text re-arms Enter, so a new query can be activated again.
             enterPending = false;
-            refresh(); mode = "";
+            // Typing leaves the library mode before the list is filtered.
+            mode = ""; refresh();
         };
         w.PreviewKeyDown += delegate(object s, System.Windows.Input.KeyEventArgs e) {
             if (e.Key == System.Windows.Input.Key.Escape) { CloseSearch(); e.Handled = true; return; }

@@ -234,9 +234,9 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
     handle.PreviewMouseLeftButtonUp+=async(s,e)=>{if(reorder!=active)return;handle.ReleaseMouseCapture();reorder=null;
      // Passes the Order of the row under the pointer (a row's DataContext is its entry) to MoveAsync
      // as the target position, or -1, which MoveAsync refuses, when no row is there. On success the
-     // panel is rebuilt with refresh true.
+     // panel is rebuilt with refresh true; a refused move gives the tile back its normal background.
      var over=box.Children.OfType<DockPanel>().Where(d=>new Rect(d.RenderSize).Contains(e.GetPosition(d))).Select(d=>d.DataContext as NotificationArea.Entry).FirstOrDefault(x=>x!=null);
-     if(await NotificationArea.MoveAsync(sourceIndex,over?.Order??-1))BackgroundApps(anchorButton,true);};
+     if(await NotificationArea.MoveAsync(sourceIndex,over?.Order??-1))BackgroundApps(anchorButton,true);else active.Background=this.panel;};
     // During a drag, entering another row resets every tile's background and tints the dragged
     // tile. The row's Tag remembers that tile so MouseLeave clears only the tint it set.
     row.MouseEnter+=(s,e)=>{if(reorder!=null&&reorder!=active)foreach(Button b in box.Children.OfType<Button>().Concat(box.Children.OfType<DockPanel>().SelectMany(p=>p.Children.OfType<Button>())))b.Background=this.panel;
@@ -270,8 +270,8 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
     if(first==null)first=active;
    }
    // Focus returns to the first tile, or to the search box, after every render, except while a
-   // tray options menu is open.
-   if(!menuOpen)selection?.Invoke();
+   // tray options menu is open or the search box holds the keyboard focus (someone is typing).
+   if(!menuOpen&&!search.IsKeyboardFocused)selection?.Invoke();
   };
   selection=()=>{if(first!=null)first.Focus();else search.Focus();};
   search.TextChanged+=(s,e)=>render();
