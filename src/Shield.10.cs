@@ -53,6 +53,10 @@ internal partial class Shield : Application
             Check(!gesture.Step(win, false, false), "Modificador anterior a Win " + win);
         }
 
+        // The user's own choices, restored at the end together with the pins.
+        bool userWin = Config.WinSearch, userHide = Config.Hide, userBar = Config.Bar, userApproved = Config.Approved;
+        int userFrost = Config.FrostOpacity, userScale = Config.DockScale;
+        string userModel = Config.Model, userPos = Config.DockPos, userMode = Config.Mode;
         Config.WinSearch = false;
         Config.FrostOpacity = 18;
         Config.Save();
@@ -240,6 +244,9 @@ internal partial class Shield : Application
         dockPage = "Modelos";
         page = "Geral";
         Config.Pins = pinsBackup;
+        Config.WinSearch = userWin; Config.Hide = userHide; Config.Bar = userBar; Config.Approved = userApproved;
+        Config.FrostOpacity = userFrost; Config.DockScale = userScale;
+        Config.Model = userModel; Config.DockPos = userPos; Config.Mode = userMode;
         Config.Save();
         BuildBar();
         Paint(true);

@@ -307,7 +307,7 @@ internal partial class Shield : Application {
         foreach (string dir in dirs.Concat(stores).Distinct(StringComparer.OrdinalIgnoreCase)) {
             try {
                 if (!Directory.Exists(dir)) continue;
-                bool store = stores.Contains(dir);
+                bool store = stores.Contains(dir, StringComparer.OrdinalIgnoreCase);
                 // Store folders are watched without subfolders but with LastWrite. Other folders
                 // are watched recursively for names only.
                 var w = new FileSystemWatcher(dir) {

@@ -739,7 +739,7 @@ partial class Shield
         NoDim();
         await System.Threading.Tasks.Task.Delay(150);
         Config.Bar = true;
-        Config.Pins = new List<string> { work, work + "Ação.txt" };
+        Config.Pins = new List<string> { work, Path.Combine(work, "Ação.txt") };
         ImportPinned(false);
         BuildBar();
         Reindex();

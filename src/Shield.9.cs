@@ -150,8 +150,10 @@ internal partial class Shield : Application {
                 }
             } catch (Exception ex) {
                 // Only UnauthorizedAccessException sets denied and stops later refreshes; other
-                // errors let the next refresh try again.
+                // errors let the next refresh try again, and the empty trackKey makes it reload the
+                // hidden cover.
                 denied = ex is UnauthorizedAccessException;
+                trackKey = "";
                 track.Text = denied ? "Acesso à mídia negado" : "Sessão indisponível";
                 artist.Text = "";
                 controls.Children.Clear();

@@ -199,11 +199,11 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
   // runs once at build time, on every search change and from the watch callback.
   Action render=()=>{
    int current=Interlocked.Increment(ref seenSearch);string term=search.Text.Trim().ToLowerInvariant();
-   box.Children.Clear();Add(box,Crumb("Aplicativos em segundo plano","Voltar",()=>{Dismiss(ref panel);OpenMain();}));
-   box.Children.Add(tools);
    // Drag reordering needs a drop position. Do not recreate the whole list on
    // every search keystroke while it is active.
    if(reorder!=null&&current>1)return;
+   box.Children.Clear();Add(box,Crumb("Aplicativos em segundo plano","Voltar",()=>{Dismiss(ref panel);OpenMain();}));
+   box.Children.Add(tools);
    // Blocks the UI thread for at most 350 ms on the live read. If the read has not completed, it
    // uses the cached list, or an empty list when nothing is cached.
    var livingTask=TrayLive.LivingAsync();livingTask.Wait(350);
@@ -217,8 +217,9 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
    // later tooltip lines is found too.
    var shown=living.Where(e=>term.Length==0||(TrayLabel(e.Name)+" "+e.Name).ToLowerInvariant().Contains(term)).ToList();
    first=null;
-   // movable holds entry Index values and stays empty unless sorted is true.
-   HashSet<int> movable=new HashSet<int>(shown.Where(e=>e.CanMove&&sorted).Select(e=>e.Index));
+   // movable holds the keys of the entries that can move: Index values when sorted is true,
+   // else positions in living, as the arrow buttons look them up.
+   HashSet<int> movable=new HashSet<int>(shown.Where(e=>e.CanMove).Select(e=>sorted?e.Index:living.IndexOf(e)));
    if(shown.Count==0)Add(box,Row(searchMsg(living,term),CreateIcon("\uE721",12,muted),null));
    else if(sorted)foreach(var entry in shown){
     Button active=null;DockPanel row=null;
@@ -285,7 +286,7 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
   bool refreshQueued=false;EventHandler watch=(s,e)=>Dispatcher.BeginInvoke((Action)(()=>{
    if(panel==null||!panel.IsVisible||reorder!=null||refreshQueued)return;
    refreshQueued=true;
-   Dispatcher.BeginInvoke((Action)(async()=>{var item=await NotificationArea.ReadAsync();if(panel==null||!panel.IsVisible||reorder!=null)return;
+   Dispatcher.BeginInvoke((Action)(async()=>{var item=await NotificationArea.ReadAsync();if(panel==null||!panel.IsVisible||reorder!=null){refreshQueued=false;return;}
     // The cache keeps at most the first 10 entries by Order, and an empty read leaves the previous
     // cache unchanged.
     if(item.Count>0)TrayLive.Cached=item.Where(x=>x.Order>=0).OrderBy(x=>x.Order).Take(10).ToList();
@@ -447,13 +448,13 @@ async Task Period(string title,int count,Action<int> workItem){
  try{
   const int offset=48271,start=1280,step=PictureCache.Size+20;
   workItem(100);BenchLog(title+" primed");await Task.Delay(8000);
-  // GetSystemTimes fills idle, kernel and user times in that order, so before receives idle time
-  // and first receives kernel time.
+  // GetSystemTimes fills idle, kernel and user times in that order, so before and last receive
+  // idle time, and first and kernel receive kernel time.
   ulong before,first,kernel,user,last;GetSystemTimes(out before,out first,out user);
   for(int i=0;i<count;i++){
    // predicted is (before+7+3·(last−before))/4 in integer arithmetic; with before=100 and last=500
    // it is (100+7+1200)/4=326.
-   GetSystemTimes(out kernel,out last,out user);var predicted=(before+7+unchecked(last-before)*3)/4;
+   GetSystemTimes(out last,out kernel,out user);var predicted=(before+7+unchecked(last-before)*3)/4;
    int delta=unchecked((int)(last-predicted));bool key=(GetAsyncKeyState(1)|GetAsyncKeyState(2)|GetAsyncKeyState(4))<0;
    // A pause counts as a draw only when no mouse button is held, and either the run has a single
    // iteration or this is the last iteration with |delta| of at least 150000.
