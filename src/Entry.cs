@@ -13,10 +13,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using LinesShape = System.Windows.Shapes.Line;
-using RectangleShape = System.Windows.Shapes.Rectangle;
-using PathDrawing = System.Drawing.Drawing2D.GraphicsPath;
-using WinForms = System.Windows.Forms;
 
 internal class Entry {
     public string Name, Path, Kind, Key, Image, Location;

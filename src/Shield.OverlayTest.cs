@@ -22,17 +22,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using Brush = System.Windows.Media.Brush;
 using Application = System.Windows.Application;
-using Color = System.Windows.Media.Color;
-using ColorConverter = System.Windows.Media.ColorConverter;
-using PixelFormat = System.Drawing.Imaging.PixelFormat;
-using MessageBox = System.Windows.MessageBox;
-using Path = System.IO.Path;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
-using CheckBox = System.Windows.Controls.CheckBox;
-using TextBox = System.Windows.Controls.TextBox;
 internal partial class Shield : Application
 {
 private async Task CheckDesktop(){

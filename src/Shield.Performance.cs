@@ -23,30 +23,12 @@ using System.Windows.Threading;
 using System.Globalization;
 using System.IO.Compression;
 using IO = System.IO;
-using Wpf = System.Windows;
-using WpfControl = System.Windows.Controls.Control;
-using WpfShapes = System.Windows.Shapes;
 using Forms = System.Windows.Forms;
 using Media = System.Windows.Media;
 using Imaging = System.Windows.Media.Imaging;
-using Interop = System.Windows.Interop;
-using Net = System.Net;
-using Drawing = System.Drawing;
 using Diagnostics = System.Diagnostics;
-using SDiag = System.Diagnostics;
-using NetHttp = System.Net.Http;
-using Headers = System.Net.Http.Headers;
-using Runtime = System.Runtime;
 using Global = Windows.Media.Control;
-using Info = System.Reflection.Assembly;
-using Management = System.Management;
-using NetProfile = System.Net.NetworkInformation;
-using Search = System.Windows.Automation;
-using Media2 = System.Windows.Media;
 using Sync = Windows.Storage.Streams;
-using Threading2 = System.Threading;
-using Timing = System.Threading.Timer;
-using FT = System.Windows.Forms.Screen;
 
 
 

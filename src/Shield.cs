@@ -25,7 +25,6 @@ using System.Net.NetworkInformation;
 using System.Diagnostics;
 using System.Management;
 using System.Net.Http;
-using IO = System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Interop;
