@@ -190,14 +190,14 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
   tools.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
   var hint=CreateText("",11,false,muted);
   var search=Input("Pesquisar aplicativos","");Grid.SetColumn(hint,1);Add(tools,search,hint);
-  // seenSearch counts render passes, first is the tile that receives focus, and reorder is the
+  // renders counts render passes, first is the tile that receives focus, and reorder is the
   // tile being dragged (null when no drag is active).
-  int seenSearch=0;Button first=null,reorder=null;
+  int renders=0;Button first=null,reorder=null;
   Action selection=null;
   // render rebuilds the panel contents from the live tray list, filtered by the search term. It
   // runs once at build time, on every search change and from the watch callback.
   Action render=()=>{
-   int current=Interlocked.Increment(ref seenSearch);string term=search.Text.Trim().ToLowerInvariant();
+   int current=Interlocked.Increment(ref renders);string term=search.Text.Trim().ToLowerInvariant();
    // Drag reordering needs a drop position. Do not recreate the whole list on
    // every search keystroke while it is active.
    if(reorder!=null&&current>1)return;
@@ -251,18 +251,18 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
     Button active=BackgroundTile(entry,o=>{Dismiss(ref panel);TrayDetails(o,()=>BackgroundApps(anchorButton),()=>Dismiss(ref backgroundWindow));},hint);
     row=new DockPanel();
     // Pass 0 builds the move-up button (-1) and pass 1 the move-down button (+1).
-    for(int modeButton=0;modeButton<2;modeButton++){
-     bool up2=modeButton==0;
+    for(int pass=0;pass<2;pass++){
+     bool up=pass==0;
      var arrows=new StackPanel{Orientation=Wpf.Orientation.Horizontal};
-     arrows.Children.Add(CreateIcon("\uE76F",12,muted));arrows.Children.Add(CreateIcon(up2?"\uE70E":"\uE70D",12,muted));
+     arrows.Children.Add(CreateIcon("\uE76F",12,muted));arrows.Children.Add(CreateIcon(up?"\uE70E":"\uE70D",12,muted));
      var option=new Button{Width=92,Height=36,Margin=SymmetricThickness(2,0),Padding=new Thickness(8,6,8,6),Background=Brushes.Transparent,
       BorderBrush=line,BorderThickness=new Thickness(1),Foreground=fg,Content=arrows,
-      ToolTip=up2?"Mover para cima":"Mover para baixo",
+      ToolTip=up?"Mover para cima":"Mover para baixo",
       IsEnabled=movable.Contains(sorted?entry.Index:living.IndexOf(entry))};
-     AutomationProperties.SetName(option,(up2?"Mover para cima ":"Mover para baixo ")+TrayLabel(entry.Name));
+     AutomationProperties.SetName(option,(up?"Mover para cima ":"Mover para baixo ")+TrayLabel(entry.Name));
      // After a successful move the panel is rebuilt with refresh true, so the rows follow the new
      // tray order.
-     var tap=up2?(Action)(async()=>{if(await BackgroundMove(entry,-1,box,anchorButton))BackgroundApps(anchorButton,true);})
+     var tap=up?(Action)(async()=>{if(await BackgroundMove(entry,-1,box,anchorButton))BackgroundApps(anchorButton,true);})
       :async()=>{if(await BackgroundMove(entry,1,box,anchorButton))BackgroundApps(anchorButton,true);};
      option.Click+=(s,e)=>tap();DockPanel.SetDock(option,Wpf.Dock.Left);row.Children.Add(option);
     }
@@ -285,10 +285,10 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
   bool refreshQueued=false;EventHandler watch=(s,e)=>Dispatcher.BeginInvoke((Action)(()=>{
    if(panel==null||!panel.IsVisible||reorder!=null||refreshQueued)return;
    refreshQueued=true;
-   Dispatcher.BeginInvoke((Action)(async()=>{var item=await NotificationArea.ReadAsync();if(panel==null||!panel.IsVisible||reorder!=null){refreshQueued=false;return;}
+   Dispatcher.BeginInvoke((Action)(async()=>{var fresh=await NotificationArea.ReadAsync();if(panel==null||!panel.IsVisible||reorder!=null){refreshQueued=false;return;}
     // The cache keeps at most the first 10 entries by Order, and an empty read leaves the previous
     // cache unchanged.
-    if(item.Count>0)TrayLive.Cached=item.Where(x=>x.Order>=0).OrderBy(x=>x.Order).Take(10).ToList();
+    if(fresh.Count>0)TrayLive.Cached=fresh.Where(x=>x.Order>=0).OrderBy(x=>x.Order).Take(10).ToList();
     render();await Task.Delay(900);refreshQueued=false;}),DispatcherPriority.Background);
   }),DispatcherPriority.Background);
   // The first render runs before the window exists; the crumb callbacks read panel only when
