@@ -184,7 +184,6 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
  TrayLive.Cached??=entries;
  if(backgroundWindow==null||!backgroundWindow.IsVisible||refresh){
   Dismiss(ref backgroundWindow);Window panel=null;
-  Action reshow=()=>BackgroundApps(anchorButton);
   var box=new StackPanel();Add(box,Crumb("Aplicativos em segundo plano","Voltar",()=>{Dismiss(ref panel);OpenMain();}));
   var tools=new Grid();tools.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(1,GridUnitType.Star)});
   tools.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
