@@ -486,18 +486,18 @@ async Task Period(string title,int count,Action<int> workItem){
 async Task SampleProcess(string label,int seconds){
  IntPtr process=GetCurrentProcess();FILETIME created,exited,kernelTime,userTime;
  if(!GetProcessTimes(process,out created,out exited,out kernelTime,out userTime))return;
- long kernel0=(long)((ulong)kernelTime.High<<32|(uint)kernelTime.Low);
- long user0=(long)((ulong)userTime.High<<32|(uint)userTime.Low);
+ long kernel0=(long)((ulong)kernelTime.High<<32|kernelTime.Low);
+ long user0=(long)((ulong)userTime.High<<32|userTime.Low);
  for(int second=0;second<seconds;second++){
   await Task.Delay(1000);
   if(!GetProcessTimes(process,out created,out exited,out kernelTime,out userTime))break;
-  long kernel1=(long)((ulong)kernelTime.High<<32|(uint)kernelTime.Low);
-  long user1=(long)((ulong)userTime.High<<32|(uint)userTime.Low);
+  long kernel1=(long)((ulong)kernelTime.High<<32|kernelTime.Low);
+  long user1=(long)((ulong)userTime.High<<32|userTime.Low);
   BenchLog(label+(second+1).ToString()+"/"+seconds.ToString()+" process="+((kernel1-kernel0)/10000000.0+(user1-user0)/10000000.0).ToString("0.000")+"s");
  }
  if(GetProcessTimes(process,out created,out exited,out kernelTime,out userTime))
-  BenchLog(label+"process total="+(((long)((ulong)kernelTime.High<<32|(uint)kernelTime.Low)-kernel0)/10000000.0+
-   (((long)((ulong)userTime.High<<32|(uint)userTime.Low))-user0)/10000000.0).ToString("0.000")+"s");
+  BenchLog(label+"process total="+(((long)((ulong)kernelTime.High<<32|kernelTime.Low)-kernel0)/10000000.0+
+   (((long)((ulong)userTime.High<<32|userTime.Low))-user0)/10000000.0).ToString("0.000")+"s");
 }
 async Task VerifySearch(){
  // Each result is selected in the result list and its image is painted at every
