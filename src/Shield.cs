@@ -502,15 +502,15 @@ async Task SampleProcess(string label,int seconds){
 async Task VerifySearch(){
  // Each result is selected in the result list and its image is painted at every
  // hover size, without launching anything.
- for(int persistentIndex=0;persistentIndex<index.Length;persistentIndex++){
-  results.SelectedIndex=persistentIndex;Paint();image.Dispatcher.Invoke(()=>{},System.Windows.Threading.DispatcherPriority.Render);
+ for(int i=0;i<index.Length;i++){
+  results.SelectedIndex=i;Paint();image.Dispatcher.Invoke(()=>{},System.Windows.Threading.DispatcherPriority.Render);
   // Enumerable.Range(0,Config.Resize) yields 0 to Resize−1, so a Resize of 0 paints nothing; the
   // original value is restored after each entry.
   int[] candidates=Enumerable.Range(0,Config.Resize).ToArray();
   int original=Config.Resize;
   foreach(int candidate in candidates){
    Config.Resize=candidate;PaintImage();
-   BenchLog("search "+persistentIndex+" image "+index[persistentIndex].Name+" hover "+candidate+" painted "+(image.Source!=null));
+   BenchLog("search "+i+" image "+index[i].Name+" hover "+candidate+" painted "+(image.Source!=null));
   }
   Config.Resize=original;PaintImage();
  }
