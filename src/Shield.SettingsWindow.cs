@@ -254,7 +254,7 @@ internal partial class Shield : Application
         Add(group, new UIElement[] { grid });
     }
 
-    private void Basic(Panel p)
+    private void StartupOptions(Panel p)
     {
         // The startup switch reflects whether the file at StartupPath exists, not a Config field.
         // StartupLink receives the new state.
@@ -423,7 +423,7 @@ internal partial class Shield : Application
                 ThemePanel();
                 Choices(Group("Modo de desempenho", "Ajuste a frequência de atualização e os efeitos do Shield."), Config.Profile, v => Config.Profile = v, profiles);
                 group = Group("Preferências", "");
-                Basic(group);
+                StartupOptions(group);
                 Add(group, new UIElement[]
                 {
                     Item("\uE7FC", "Gaming Bar   ·   " + Config.Mode, () =>
@@ -441,7 +441,7 @@ internal partial class Shield : Application
                 return;
 
             case "Inicialização":
-                Basic(Group("Sessão do Windows", "A abertura manual sempre inicia a pesquisa. No login, você pode carregar apenas os módulos em segundo plano."));
+                StartupOptions(Group("Sessão do Windows", "A abertura manual sempre inicia a pesquisa. No login, você pode carregar apenas os módulos em segundo plano."));
                 return;
 
             case "Aparência":
