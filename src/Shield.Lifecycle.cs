@@ -207,8 +207,7 @@ partial class Shield
         if (Config.Mode == "" || (Config.Mode == Replacement && !Config.Approved)) { Config.Mode = "Original"; }
         Config.Bar = Config.Mode != "Original";
         if (test) { Config.Mode = "Complementar"; Config.Bar = true; Config.Motion = false; }
-        var pt = new System.Globalization.CultureInfo("pt-BR");
-        System.Threading.Thread.CurrentThread.CurrentCulture = pt;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("pt-BR");
         // The scale factor is the screen's horizontal DPI over 96; for example, 144 DPI gives 1.5.
         // StripSize and Shot use it to convert to pixels.
         using (var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero)) { dpi = g.DpiX / 96.0; }
@@ -416,7 +415,7 @@ partial class Shield
         {
             cb = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(StripData)),
             hwnd = handle,
-            callback = 33140u,
+            callback = StripMessage,
             edge = EdgeId(Config.DockPos)
         };
         s.source = System.Windows.Interop.HwndSource.FromHwnd(handle);
@@ -647,7 +646,7 @@ partial class Shield
         Config.Glass = 0;
         Apply();
         var view = barItems.First();
-        var node = (System.Windows.FrameworkElement)barItems.Last().B;
+        var node = barItems.Last().B;
         // Simulates a drag message aimed at the screen point of an unselected item. The drop state
         // must be set, and the Resume message then ends the drag.
         var h = Native.HandleMessage(new Native.Window(source.Handle),
