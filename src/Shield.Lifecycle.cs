@@ -125,7 +125,7 @@ partial class Shield
             bool again;
             // Asks for initial ownership. If another process already holds the name, owner is
             // false: this process signals that one and exits with 0.
-            using (var session = new System.Threading.Mutex(true, id, out owner))
+            using (var instanceMutex = new System.Threading.Mutex(true, id, out owner))
             {
                 if (!owner) { Signal(); return 0; }
                 // Outside tests, when Desktop reports a pending state, Recover runs before the
@@ -484,8 +484,8 @@ partial class Shield
     static bool AtEdge(System.Drawing.Rectangle rect, System.Drawing.Point pt, uint edge, int offset, int depth = 7)
     {
         if (!rect.Contains(pt)) { return false; }
-        int depth0 = edge == ABE_LEFT ? pt.X - rect.Left : edge == ABE_TOP ? pt.Y - rect.Top : edge == ABE_RIGHT ? rect.Right - 1 - pt.X : rect.Bottom - 1 - pt.Y;
-        return depth0 >= offset && depth0 < offset + depth;
+        int inward = edge == ABE_LEFT ? pt.X - rect.Left : edge == ABE_TOP ? pt.Y - rect.Top : edge == ABE_RIGHT ? rect.Right - 1 - pt.X : rect.Bottom - 1 - pt.Y;
+        return inward >= offset && inward < offset + depth;
     }
 
     /// <summary>
@@ -699,13 +699,13 @@ partial class Shield
     /// </summary>
     async System.Threading.Tasks.Task CheckBarPreview()
     {
-        var a = Entries().FirstOrDefault();
+        var entry = Entries().FirstOrDefault();
         Config.Previews = true;
         previewDisabled = false;
         Paint();
         await System.Threading.Tasks.Task.Delay(120);
         IntPtr before = System.Windows.Interop.HwndSource.FromHwnd(main.Handle).Handle;
-        if (a != null) { ShowPreview(a, barItems.First().B); }
+        if (entry != null) { ShowPreview(entry, barItems.First().B); }
         await System.Threading.Tasks.Task.Delay(540);
         if (previewWindow != null) { Shot(previewWindow, "V21-Prévia"); }
         ClosePreview();
@@ -748,8 +748,8 @@ partial class Shield
         // The foreground window is recorded before the preview so the check can confirm the
         // preview does not take focus.
         IntPtr was = GetForegroundWindow();
-        var f = barItems.First(t => t.A.Location == work);
-        ShowPreview(f.A, f.B);
+        var folder = barItems.First(t => t.A.Location == work);
+        ShowPreview(folder.A, folder.B);
         await System.Threading.Tasks.Task.Delay(650);
         Check(backgroundWindow != null && backgroundWindow.IsVisible && GetForegroundWindow() == was &&
             GetWindow(backgroundWindow.Handle, Native.DesktopRelation.Parent) == IntPtr.Zero, "Prompt único da prévia durante a sobreposição");
