@@ -76,10 +76,10 @@ internal partial class Shield : WinApplication
     }
 
     /// <summary>
-    /// Runs for seconds one-second samples. The optional row callback runs after each sample, so
+    /// Runs for seconds one-second samples. The optional everySecond callback runs after each sample, so
     /// its cost shows up in the next reading.
     /// </summary>
-    private async Task BenchPeriod(string label, int seconds, Action<int> row = null)
+    private async Task BenchPeriod(string label, int seconds, Action<int> everySecond = null)
     {
         using var self = Process.GetCurrentProcess();
         // Process caches its counters, so each reading is taken after a Refresh.
@@ -96,7 +96,7 @@ internal partial class Shield : WinApplication
             var current = self.WorkingSet64 / 1048576.0;
             memory += current;
             peak = Math.Max(peak, current);
-            row?.Invoke(i);
+            everySecond?.Invoke(i);
         }
         var wall = watch.Elapsed.TotalSeconds;
         // CPU seconds used by the process during the period.
