@@ -125,7 +125,7 @@ partial class Shield
             bool again;
             // Asks for initial ownership. If another process already holds the name, owner is
             // false: this process signals that one and exits with 0.
-            using (var session = new System.Threading.Mutex(true, id, out owner))
+            using (var instanceMutex = new System.Threading.Mutex(true, id, out owner))
             {
                 if (!owner) { Signal(); return 0; }
                 // Outside tests, when Desktop reports a pending state, Recover runs before the
@@ -207,8 +207,7 @@ partial class Shield
         if (Config.Mode == "" || (Config.Mode == Replacement && !Config.Approved)) { Config.Mode = "Original"; }
         Config.Bar = Config.Mode != "Original";
         if (test) { Config.Mode = "Complementar"; Config.Bar = true; Config.Motion = false; }
-        var pt = new System.Globalization.CultureInfo("pt-BR");
-        System.Threading.Thread.CurrentThread.CurrentCulture = pt;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("pt-BR");
         // The scale factor is the screen's horizontal DPI over 96; for example, 144 DPI gives 1.5.
         // StripSize and Shot use it to convert to pixels.
         using (var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero)) { dpi = g.DpiX / 96.0; }
@@ -416,7 +415,7 @@ partial class Shield
         {
             cb = (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(StripData)),
             hwnd = handle,
-            callback = 33140u,
+            callback = StripMessage,
             edge = EdgeId(Config.DockPos)
         };
         s.source = System.Windows.Interop.HwndSource.FromHwnd(handle);
@@ -485,8 +484,8 @@ partial class Shield
     static bool AtEdge(System.Drawing.Rectangle rect, System.Drawing.Point pt, uint edge, int offset, int depth = 7)
     {
         if (!rect.Contains(pt)) { return false; }
-        int depth0 = edge == ABE_LEFT ? pt.X - rect.Left : edge == ABE_TOP ? pt.Y - rect.Top : edge == ABE_RIGHT ? rect.Right - 1 - pt.X : rect.Bottom - 1 - pt.Y;
-        return depth0 >= offset && depth0 < offset + depth;
+        int inward = edge == ABE_LEFT ? pt.X - rect.Left : edge == ABE_TOP ? pt.Y - rect.Top : edge == ABE_RIGHT ? rect.Right - 1 - pt.X : rect.Bottom - 1 - pt.Y;
+        return inward >= offset && inward < offset + depth;
     }
 
     /// <summary>
@@ -647,7 +646,7 @@ partial class Shield
         Config.Glass = 0;
         Apply();
         var view = barItems.First();
-        var node = (System.Windows.FrameworkElement)barItems.Last().B;
+        var node = barItems.Last().B;
         // Simulates a drag message aimed at the screen point of an unselected item. The drop state
         // must be set, and the Resume message then ends the drag.
         var h = Native.HandleMessage(new Native.Window(source.Handle),
@@ -700,13 +699,13 @@ partial class Shield
     /// </summary>
     async System.Threading.Tasks.Task CheckBarPreview()
     {
-        var a = Entries().FirstOrDefault();
+        var entry = Entries().FirstOrDefault();
         Config.Previews = true;
         previewDisabled = false;
         Paint();
         await System.Threading.Tasks.Task.Delay(120);
         IntPtr before = System.Windows.Interop.HwndSource.FromHwnd(main.Handle).Handle;
-        if (a != null) { ShowPreview(a, barItems.First().B); }
+        if (entry != null) { ShowPreview(entry, barItems.First().B); }
         await System.Threading.Tasks.Task.Delay(540);
         if (previewWindow != null) { Shot(previewWindow, "V21-Prévia"); }
         ClosePreview();
@@ -749,8 +748,8 @@ partial class Shield
         // The foreground window is recorded before the preview so the check can confirm the
         // preview does not take focus.
         IntPtr was = GetForegroundWindow();
-        var f = barItems.First(t => t.A.Location == work);
-        ShowPreview(f.A, f.B);
+        var folder = barItems.First(t => t.A.Location == work);
+        ShowPreview(folder.A, folder.B);
         await System.Threading.Tasks.Task.Delay(650);
         Check(backgroundWindow != null && backgroundWindow.IsVisible && GetForegroundWindow() == was &&
             GetWindow(backgroundWindow.Handle, Native.DesktopRelation.Parent) == IntPtr.Zero, "Prompt único da prévia durante a sobreposição");
