@@ -8,7 +8,7 @@ using System;
 
 partial class Shield : System.Windows.Application
 {
-    async void citaClima(string city, System.Windows.Controls.TextBlock target)
+    async void FetchWeather(string city, System.Windows.Controls.TextBlock target)
     {
         // The 30-minute window counts from when the request began, so a repeat call during a fetch
         // shows the placeholder.
