@@ -371,11 +371,11 @@ partial class Shield:Application
             var value=place.results[0];
             // Invariant culture keeps a dot as the decimal separator even under a comma-decimal
             // culture.
-            var weather=await Json(new Uri("https://api.open-meteo.com/v1/forecast?latitude="+value.latitude.ToString(CultureInfo.InvariantCulture)+"&longitude="+value.longitude.ToString(CultureInfo.InvariantCulture)+"&current=temperature_2m&timezone=auto"));
+            var forecast=await Json(new Uri("https://api.open-meteo.com/v1/forecast?latitude="+value.latitude.ToString(CultureInfo.InvariantCulture)+"&longitude="+value.longitude.ToString(CultureInfo.InvariantCulture)+"&current=temperature_2m&timezone=auto"));
             // A lookup overtaken by another city stores nothing. The temperature is rounded to whole
             // degrees.
             if(cityKey!=key)return;
-            weatherResult=value.name+"   "+Math.Round((double)weather.current.temperature_2m)+"°C";
+            weatherResult=value.name+"   "+Math.Round((double)forecast.current.temperature_2m)+"°C";
             target.Text=weatherResult;
         }
         catch(Exception ex) { Settings.Log("Clima: "+ex.Message); }
