@@ -212,8 +212,7 @@ partial class Shield:Application
         var icon=CreateIcon(glyph,16,red);icon.Margin=new Thickness(2,0,8,0);
         Docked(header,icon,Dock.Left);
         var pos=Config.Positions.FirstOrDefault(x=>x.Name==name);
-        bool created=pos==null;
-        if(created) pos=new Place { Name=name,X=right?area.Right-338:area.Left+8,Y=right?rightY:leftY };
+        if(pos==null) pos=new Place { Name=name,X=right?area.Right-338:area.Left+8,Y=right?rightY:leftY };
         var w=Frame(name,false,false,false);
         // Widgets stay on top in always mode, or while being edited in desktop mode so they can be
         // reached over other windows.
