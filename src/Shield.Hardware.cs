@@ -307,7 +307,7 @@ internal partial class Shield : System.Windows.Application {
         System.Windows.Rect area = Area(-1);
         // Cards per page come from the work area width, at 210 units per card and clamped to 1 to
         // 4: 700 wide gives 3. The page count is rounded up, so 7 windows make 3 pages.
-        int pages = Math.Max(1, Math.Min(4, (int)((area.Width - 36) / 210.0))), pagesCount = (all.Length + pages - 1) / pages;
+        int perPage = Math.Max(1, Math.Min(4, (int)((area.Width - 36) / 210.0))), pagesCount = (all.Length + perPage - 1) / perPage;
         Window w = previewWindow;
         // The window is reused across pages and created off-screen, so it never appears unplaced.
         // Its Closed handler clears the shared state only if it is still the current preview.
@@ -315,7 +315,7 @@ internal partial class Shield : System.Windows.Application {
         StackPanel content = new StackPanel(), row = Row();
         Add(content, row);
         List<Action> bindings = new List<Action>();
-        foreach (Target t in all.Skip(pageIndex * pages).Take(pages)) {
+        foreach (Target t in all.Skip(pageIndex * perPage).Take(perPage)) {
             // Each closure captures its own copy of the loop item.
             Target snapshot = t;
             StackPanel card = new StackPanel();
