@@ -342,7 +342,7 @@ internal partial class Shield : System.Windows.Application {
         if (!test) {
             // PointToScreen returns device pixels, so the centre of the button is divided by dpi
             // to match the units of Left and Top before the preview is centred on it.
-            System.Windows.Point a = b.PointToScreen(new System.Windows.Point(b.ActualWidth / 2.0, b.ActualHeight / 2.0)); Window owner = System.Windows.Window.GetWindow(b); double x = a.X / dpi - w.ActualWidth / 2.0, y = a.Y / dpi - w.ActualHeight / 2.0;
+            System.Windows.Point center = b.PointToScreen(new System.Windows.Point(b.ActualWidth / 2.0, b.ActualHeight / 2.0)); Window owner = System.Windows.Window.GetWindow(b); double x = center.X / dpi - w.ActualWidth / 2.0, y = center.Y / dpi - w.ActualHeight / 2.0;
             // On the axis across the dock, the centred value is replaced so that the preview sits
             // 4 units outside the dock window, on the side given by the dock position.
             if (vertical) x = Config.DockPos == "Esquerda" ? owner.Left + owner.ActualWidth + 4 : owner.Left - w.ActualWidth - 4; else y = Config.DockPos == "Topo" ? owner.Top + owner.ActualHeight + 4 : owner.Top - w.ActualHeight - 4;
