@@ -357,8 +357,7 @@ internal partial class Shield : System.Windows.Application {
         // Opens without animation when the window is already shown, in test mode, with motion or
         // animation off, with another dock effect, or when the button is not loaded.
         if (main.IsVisible || test || !Config.BarMotion || !Animated || Config.DockEffect != "Gota" || !sourceButton.IsLoaded) { OpenMain(); return; }
-        System.Windows.Point point = sourceButton.PointToScreen(new System.Windows.Point(sourceButton.ActualWidth / 2, sourceButton.ActualHeight / 2));
-        AnimateGear(point);
+        AnimateGear(sourceButton.PointToScreen(new System.Windows.Point(sourceButton.ActualWidth / 2, sourceButton.ActualHeight / 2)));
     }
 
     /// <summary>
