@@ -262,23 +262,23 @@ internal partial class Shield : System.Windows.Application {
         // Rejects the handle if it now belongs to another process, because window handles can be
         // reused after a window closes.
         if (pid != t.Id) return false;
-        IntPtr d;
-        if (DwmRegisterThumbnail(new WindowInteropHelper(w).Handle, t.H, out d) != 0) return false;
+        IntPtr thumb;
+        if (DwmRegisterThumbnail(new WindowInteropHelper(w).Handle, t.H, out thumb) != 0) return false;
         // Only a successful path sets keep, so the finally block releases the thumbnail on every
         // early return.
         bool keep = false;
         try {
             ThumbSize size;
-            if (DwmQueryThumbnailSourceSize(d, out size) != 0 || size.width <= 0 || size.height <= 0) return false;
+            if (DwmQueryThumbnailSourceSize(thumb, out size) != 0 || size.width <= 0 || size.height <= 0) return false;
             System.Windows.Point p = host.TranslatePoint(new System.Windows.Point(), w);
             System.Windows.Media.Matrix m = PresentationSource.FromVisual(w).CompositionTarget.TransformToDevice;
             // DWM needs device pixels, so the host's position and size inside the window are
             // multiplied by the device transform before fitting.
             Bounds dest = FitThumb((int)Math.Round(p.X * m.M11), (int)Math.Round(p.Y * m.M22), (int)(host.ActualWidth * m.M11), (int)(host.ActualHeight * m.M22), size.width, size.height);
             ThumbProps props = new ThumbProps { flags = 13, dest = dest, opacity = 255, visible = 1 };
-            if (DwmUpdateThumbnailProperties(d, ref props) != 0) return false;
-            thumbnails.Add(d); keep = true; return true;
-        } finally { if (!keep) DwmUnregisterThumbnail(d); }
+            if (DwmUpdateThumbnailProperties(thumb, ref props) != 0) return false;
+            thumbnails.Add(thumb); keep = true; return true;
+        } finally { if (!keep) DwmUnregisterThumbnail(thumb); }
     }
 
     /// <summary>
