@@ -61,12 +61,12 @@ internal partial class Shield : System.Windows.Application {
         try
         {
             var values = new Dictionary<string, double>();
-            using (ManagementObjectSearcher f = new ManagementObjectSearcher(scope, sql))
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, sql))
             {
                 // Bounds how long a slow WMI provider can hold the worker thread.
-                f.Options.Timeout = TimeSpan.FromSeconds(3);
-                using (ManagementObjectCollection g = f.Get())
-                foreach (ManagementBaseObject o in g)
+                searcher.Options.Timeout = TimeSpan.FromSeconds(3);
+                using (ManagementObjectCollection rows = searcher.Get())
+                foreach (ManagementBaseObject o in rows)
                 using (o)
                 {
                     if (o[key] == null) continue;
