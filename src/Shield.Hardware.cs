@@ -61,12 +61,12 @@ internal partial class Shield : System.Windows.Application {
         try
         {
             var values = new Dictionary<string, double>();
-            using (ManagementObjectSearcher f = new ManagementObjectSearcher(scope, sql))
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, sql))
             {
                 // Bounds how long a slow WMI provider can hold the worker thread.
-                f.Options.Timeout = TimeSpan.FromSeconds(3);
-                using (ManagementObjectCollection g = f.Get())
-                foreach (ManagementBaseObject o in g)
+                searcher.Options.Timeout = TimeSpan.FromSeconds(3);
+                using (ManagementObjectCollection rows = searcher.Get())
+                foreach (ManagementBaseObject o in rows)
                 using (o)
                 {
                     if (o[key] == null) continue;
@@ -262,23 +262,23 @@ internal partial class Shield : System.Windows.Application {
         // Rejects the handle if it now belongs to another process, because window handles can be
         // reused after a window closes.
         if (pid != t.Id) return false;
-        IntPtr d;
-        if (DwmRegisterThumbnail(new WindowInteropHelper(w).Handle, t.H, out d) != 0) return false;
+        IntPtr thumb;
+        if (DwmRegisterThumbnail(new WindowInteropHelper(w).Handle, t.H, out thumb) != 0) return false;
         // Only a successful path sets keep, so the finally block releases the thumbnail on every
         // early return.
         bool keep = false;
         try {
             ThumbSize size;
-            if (DwmQueryThumbnailSourceSize(d, out size) != 0 || size.width <= 0 || size.height <= 0) return false;
+            if (DwmQueryThumbnailSourceSize(thumb, out size) != 0 || size.width <= 0 || size.height <= 0) return false;
             System.Windows.Point p = host.TranslatePoint(new System.Windows.Point(), w);
             System.Windows.Media.Matrix m = PresentationSource.FromVisual(w).CompositionTarget.TransformToDevice;
             // DWM needs device pixels, so the host's position and size inside the window are
             // multiplied by the device transform before fitting.
             Bounds dest = FitThumb((int)Math.Round(p.X * m.M11), (int)Math.Round(p.Y * m.M22), (int)(host.ActualWidth * m.M11), (int)(host.ActualHeight * m.M22), size.width, size.height);
             ThumbProps props = new ThumbProps { flags = 13, dest = dest, opacity = 255, visible = 1 };
-            if (DwmUpdateThumbnailProperties(d, ref props) != 0) return false;
-            thumbnails.Add(d); keep = true; return true;
-        } finally { if (!keep) DwmUnregisterThumbnail(d); }
+            if (DwmUpdateThumbnailProperties(thumb, ref props) != 0) return false;
+            thumbnails.Add(thumb); keep = true; return true;
+        } finally { if (!keep) DwmUnregisterThumbnail(thumb); }
     }
 
     /// <summary>
@@ -307,7 +307,7 @@ internal partial class Shield : System.Windows.Application {
         System.Windows.Rect area = Area(-1);
         // Cards per page come from the work area width, at 210 units per card and clamped to 1 to
         // 4: 700 wide gives 3. The page count is rounded up, so 7 windows make 3 pages.
-        int pages = Math.Max(1, Math.Min(4, (int)((area.Width - 36) / 210.0))), pagesCount = (all.Length + pages - 1) / pages;
+        int perPage = Math.Max(1, Math.Min(4, (int)((area.Width - 36) / 210.0))), pagesCount = (all.Length + perPage - 1) / perPage;
         Window w = previewWindow;
         // The window is reused across pages and created off-screen, so it never appears unplaced.
         // Its Closed handler clears the shared state only if it is still the current preview.
@@ -315,7 +315,7 @@ internal partial class Shield : System.Windows.Application {
         StackPanel content = new StackPanel(), row = Row();
         Add(content, row);
         List<Action> bindings = new List<Action>();
-        foreach (Target t in all.Skip(pageIndex * pages).Take(pages)) {
+        foreach (Target t in all.Skip(pageIndex * perPage).Take(perPage)) {
             // Each closure captures its own copy of the loop item.
             Target snapshot = t;
             StackPanel card = new StackPanel();
@@ -342,7 +342,7 @@ internal partial class Shield : System.Windows.Application {
         if (!test) {
             // PointToScreen returns device pixels, so the centre of the button is divided by dpi
             // to match the units of Left and Top before the preview is centred on it.
-            System.Windows.Point a = b.PointToScreen(new System.Windows.Point(b.ActualWidth / 2.0, b.ActualHeight / 2.0)); Window owner = System.Windows.Window.GetWindow(b); double x = a.X / dpi - w.ActualWidth / 2.0, y = a.Y / dpi - w.ActualHeight / 2.0;
+            System.Windows.Point center = b.PointToScreen(new System.Windows.Point(b.ActualWidth / 2.0, b.ActualHeight / 2.0)); Window owner = System.Windows.Window.GetWindow(b); double x = center.X / dpi - w.ActualWidth / 2.0, y = center.Y / dpi - w.ActualHeight / 2.0;
             // On the axis across the dock, the centred value is replaced so that the preview sits
             // 4 units outside the dock window, on the side given by the dock position.
             if (vertical) x = Config.DockPos == "Esquerda" ? owner.Left + owner.ActualWidth + 4 : owner.Left - w.ActualWidth - 4; else y = Config.DockPos == "Topo" ? owner.Top + owner.ActualHeight + 4 : owner.Top - w.ActualHeight - 4;
@@ -357,8 +357,7 @@ internal partial class Shield : System.Windows.Application {
         // Opens without animation when the window is already shown, in test mode, with motion or
         // animation off, with another dock effect, or when the button is not loaded.
         if (main.IsVisible || test || !Config.BarMotion || !Animated || Config.DockEffect != "Gota" || !sourceButton.IsLoaded) { OpenMain(); return; }
-        System.Windows.Point point = sourceButton.PointToScreen(new System.Windows.Point(sourceButton.ActualWidth / 2, sourceButton.ActualHeight / 2));
-        AnimateGear(point);
+        AnimateGear(sourceButton.PointToScreen(new System.Windows.Point(sourceButton.ActualWidth / 2, sourceButton.ActualHeight / 2)));
     }
 
     /// <summary>

@@ -212,8 +212,7 @@ partial class Shield:Application
         var icon=CreateIcon(glyph,16,red);icon.Margin=new Thickness(2,0,8,0);
         Docked(header,icon,Dock.Left);
         var pos=Config.Positions.FirstOrDefault(x=>x.Name==name);
-        bool created=pos==null;
-        if(created) pos=new Place { Name=name,X=right?area.Right-338:area.Left+8,Y=right?rightY:leftY };
+        if(pos==null) pos=new Place { Name=name,X=right?area.Right-338:area.Left+8,Y=right?rightY:leftY };
         var w=Frame(name,false,false,false);
         // Widgets stay on top in always mode, or while being edited in desktop mode so they can be
         // reached over other windows.
@@ -371,11 +370,11 @@ partial class Shield:Application
             var value=place.results[0];
             // Invariant culture keeps a dot as the decimal separator even under a comma-decimal
             // culture.
-            var weather=await Json(new Uri("https://api.open-meteo.com/v1/forecast?latitude="+value.latitude.ToString(CultureInfo.InvariantCulture)+"&longitude="+value.longitude.ToString(CultureInfo.InvariantCulture)+"&current=temperature_2m&timezone=auto"));
+            var forecast=await Json(new Uri("https://api.open-meteo.com/v1/forecast?latitude="+value.latitude.ToString(CultureInfo.InvariantCulture)+"&longitude="+value.longitude.ToString(CultureInfo.InvariantCulture)+"&current=temperature_2m&timezone=auto"));
             // A lookup overtaken by another city stores nothing. The temperature is rounded to whole
             // degrees.
             if(cityKey!=key)return;
-            weatherResult=value.name+"   "+Math.Round((double)weather.current.temperature_2m)+"°C";
+            weatherResult=value.name+"   "+Math.Round((double)forecast.current.temperature_2m)+"°C";
             target.Text=weatherResult;
         }
         catch(Exception ex) { Settings.Log("Clima: "+ex.Message); }
