@@ -218,8 +218,7 @@ internal static class Desktop {
     internal static bool Recover(string owner = null) {
         if (!Pending) return true;
         try {
-            string text = File.ReadAllText(file);
-            string[] parts = text.Split('|');
+            string[] parts = File.ReadAllText(file).Split('|');
             if (owner != null && (parts.Length != 2 || parts[1] != owner)) return true;
             uint original;
             if (!uint.TryParse(parts[0], out original) || original > 3) return false;
@@ -367,9 +366,9 @@ internal static class Counters {
                     if (!before.TryGetValue(item.Key, out old)) continue;
                     int luidAt = item.Key.IndexOf("luid_");
                     if (luidAt < 0) continue;
-                    string key = item.Key.Substring(luidAt); double old3d;
-                    luid.TryGetValue(key, out old3d);
-                    luid[key] = old3d + CounterSample.Calculate(old, item.Value);
+                    string key = item.Key.Substring(luidAt); double sum;
+                    luid.TryGetValue(key, out sum);
+                    luid[key] = sum + CounterSample.Calculate(old, item.Value);
                 }
                 // Reports the busiest engine, capped at 100 because summed shares can exceed it.
                 if (luid.Count > 0) d[1] = Math.Min(100, luid.Values.Max());

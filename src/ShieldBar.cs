@@ -366,7 +366,7 @@ partial class Shield {
   /// Sorting by handle makes the key independent of enumeration order, so only a real change in the
   /// window set or its ids alters it.
   /// </summary>
-  static string WindowsKey(IEnumerable<Target> items) => string.Join("/", items.OrderBy(t => ((IntPtr)t.H).ToInt64()).Select(x => x.H + ":" + x.Id));
+  static string WindowsKey(IEnumerable<Target> items) => string.Join("/", items.OrderBy(t => t.H.ToInt64()).Select(x => x.H + ":" + x.Id));
 
   void UpdateApps() {
     // Skipped while dragging or while a preview is open, so the app tiles under them are not
