@@ -80,8 +80,8 @@ internal partial class Shield:Application{
   category="Jogos";
   refresh();
  }
- void AppMenu(FrameworkElement a,Entry x,Target target){
-  PopupMenu(a,ShortTitle(x.Name),delegate(StackPanel p){
+ void AppMenu(FrameworkElement anchor,Entry x,Target target){
+  PopupMenu(anchor,ShortTitle(x.Name),delegate(StackPanel p){
    Add(p,Item("\uE8E5","Abrir",delegate{Open(x,false);},false),
     Item("\uE718",Config.Pins.Contains(x.Path)?"Desafixar":"Fixar",delegate{Pin(x);},false));
    // Location-based items appear only when Location exists on disk as a file or a folder.
@@ -197,17 +197,17 @@ internal partial class Shield:Application{
   Button b=Btn(tile,run,null,null,small?4:10);
   b.ToolTip=tip;
   if(Config.BarMotion){
-   var s1=new ScaleTransform();
+   var scale=new ScaleTransform();
    var lift=new TranslateTransform();
-   var scale=new TransformGroup();
-   scale.Children.Add(s1);
-   scale.Children.Add(lift);
-   image.RenderTransform=scale;
+   var transforms=new TransformGroup();
+   transforms.Children.Add(scale);
+   transforms.Children.Add(lift);
+   image.RenderTransform=transforms;
    image.RenderTransformOrigin=new Point(.5,.5);
    Action<bool>hover=delegate(bool on){
     // With animation off, clearing each animation drops the transforms back to their base values.
     if(!Animated){
-     s1.BeginAnimation(ScaleTransform.ScaleXProperty,null);s1.BeginAnimation(ScaleTransform.ScaleYProperty,null);
+     scale.BeginAnimation(ScaleTransform.ScaleXProperty,null);scale.BeginAnimation(ScaleTransform.ScaleYProperty,null);
      lift.BeginAnimation(TranslateTransform.XProperty,null);lift.BeginAnimation(TranslateTransform.YProperty,null);
      return;
     }
@@ -225,8 +225,8 @@ internal partial class Shield:Application{
     // follows Config.Speed.
     var motion=new DoubleAnimation(target,TimeSpan.FromMilliseconds(minimal?175:105))
     {EasingFunction=new QuadraticEase{EasingMode=EasingMode.EaseOut}};
-    s1.BeginAnimation(ScaleTransform.ScaleXProperty,motion);
-    s1.BeginAnimation(ScaleTransform.ScaleYProperty,motion);
+    scale.BeginAnimation(ScaleTransform.ScaleXProperty,motion);
+    scale.BeginAnimation(ScaleTransform.ScaleYProperty,motion);
    };
    b.MouseEnter+=delegate{hover(true);};
    b.MouseLeave+=delegate{hover(false);};
@@ -238,11 +238,11 @@ internal partial class Shield:Application{
   p.Children.Clear();d.Items.Clear();
   // The cast applies after division: a 1920-wide area with s 20 and Gap 4 gives (int)53.3-9=44,
   // clamped to 12.
-  int s=IconSize(model),em=(int)((col?DockArea(d.Monitor).Height:DockArea(d.Monitor).Width)/(s+12+Config.Gap))-9;
-  em=Math.Max(1,Math.Min(12,em));
+  int s=IconSize(model),slots=(int)((col?DockArea(d.Monitor).Height:DockArea(d.Monitor).Width)/(s+12+Config.Gap))-9;
+  slots=Math.Max(1,Math.Min(12,slots));
   HashSet<string> used=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
   // A preview shows at most three pins and attaches no handlers.
-  foreach(string pin in preview?Config.Pins.Take(3):Config.Pins.Take(em)){
+  foreach(string pin in preview?Config.Pins.Take(3):Config.Pins.Take(slots)){
    Entry x=GetEntry(pin);
    string path=ResolvePin(pin),pinned=pin;
    // When resolution gives nothing usable (empty, still a shortcut, or Update.exe), a running
@@ -269,13 +269,13 @@ internal partial class Shield:Application{
   }
   if(preview)return;
   // Unpinned windows are grouped by executable name, and each group keeps its shortest title. They
-  // fill the remaining slots, capped at 7: with em 12, five pins leave 7 tiles and ten pins leave
+  // fill the remaining slots, capped at 7: with 12 slots, five pins leave 7 tiles and ten pins leave
   // 2.
   foreach(Target target in targets
    .Where(item=>!used.Contains(item.Path)&&!ExcludedApp(item.Path))
    .GroupBy(item=>Path.GetFileNameWithoutExtension(item.Path).ToLowerInvariant())
    .Select(items=>items.OrderBy(item=>item.Title.Length).First())
-   .Take(Math.Max(0,Math.Min(7,em-p.Children.Count)))){
+   .Take(Math.Max(0,Math.Min(7,slots-p.Children.Count)))){
    Entry x=new Entry(target.Title,target.Path,"Aplicativos",null,null);
    var b=Tile(model,col,Picture(x,s),target.Title,delegate{ActivateTarget(target);},true);
    HoverWindows(b,target);
