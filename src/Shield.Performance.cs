@@ -27,8 +27,8 @@ using Forms = System.Windows.Forms;
 using Media = System.Windows.Media;
 using Imaging = System.Windows.Media.Imaging;
 using Diagnostics = System.Diagnostics;
-using Global = Windows.Media.Control;
-using Sync = Windows.Storage.Streams;
+using MediaControl = Windows.Media.Control;
+using Streams = Windows.Storage.Streams;
 
 
 
@@ -91,20 +91,20 @@ FrameworkElement Player() {
  return panel;
 }
 async void CommandMedia(int cmd){
- try{var session=(await AwaitOp(Global.GlobalSystemMediaTransportControlsSessionManager.RequestAsync())).GetCurrentSession();if(cmd==0)await AwaitOp(session.TrySkipPreviousAsync());if(cmd==1){var info=await AwaitOp(session.TryGetMediaPropertiesAsync());if((string.IsNullOrWhiteSpace(info.Title)?session.SourceAppUserModelId:info.Title)!=track.Text)return;var status=session.GetPlaybackInfo().PlaybackStatus;if(status==Global.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)await AwaitOp(session.TryPauseAsync());else if(status==Global.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Paused)await AwaitOp(session.TryPlayAsync());else await AwaitOp(session.TryTogglePlayPauseAsync());}if(cmd==2)await AwaitOp(session.TrySkipNextAsync());ReadPlayer();}catch(Exception){}
+ try{var session=(await AwaitOp(MediaControl.GlobalSystemMediaTransportControlsSessionManager.RequestAsync())).GetCurrentSession();if(cmd==0)await AwaitOp(session.TrySkipPreviousAsync());if(cmd==1){var info=await AwaitOp(session.TryGetMediaPropertiesAsync());if((string.IsNullOrWhiteSpace(info.Title)?session.SourceAppUserModelId:info.Title)!=track.Text)return;var status=session.GetPlaybackInfo().PlaybackStatus;if(status==MediaControl.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)await AwaitOp(session.TryPauseAsync());else if(status==MediaControl.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Paused)await AwaitOp(session.TryPlayAsync());else await AwaitOp(session.TryTogglePlayPauseAsync());}if(cmd==2)await AwaitOp(session.TrySkipNextAsync());ReadPlayer();}catch(Exception){}
 }
 async void ReadPlayer() {
  try {
-  var m=Global.GlobalSystemMediaTransportControlsSessionManager.RequestAsync();var session=(await AwaitOp(m)).GetCurrentSession();
+  var session=(await AwaitOp(MediaControl.GlobalSystemMediaTransportControlsSessionManager.RequestAsync())).GetCurrentSession();
   if(session==null){track.Text="Nenhuma mídia ativa";artist.Text="Player compatível com SMTC necessário";cover.Visibility=System.Windows.Visibility.Collapsed;trackKey="";progress.Visibility=Visibility.Collapsed;controls.Children.Clear();return;}
   var info=await AwaitOp(session.TryGetMediaPropertiesAsync());denied=false;
   track.Text=string.IsNullOrWhiteSpace(info.Title)?session.SourceAppUserModelId:info.Title;artist.Text=info.Artist??"";
   string key=track.Text+"|"+artist.Text+"|"+session.SourceAppUserModelId+"|"+(info.Thumbnail!=null);
   if(key!=trackKey){ trackKey=key;cover.Source=null;cover.Visibility=System.Windows.Visibility.Collapsed;TextBlock logo=CreateIcon(Match("Spotify").Length==0?"\uE93C":"\uE9D9",24,muted);logo.Width=cover.Width;logo.Height=cover.Height;logo.TextAlignment=TextAlignment.Center;logo.VerticalAlignment=VerticalAlignment.Center;FrameworkElement text=(FrameworkElement)track.Parent;DockPanel d=(DockPanel)text.Parent;d.Children.Clear();d.Children.Add(text);Docked(d,logo,Dock.Left);
-   if(info.Thumbnail!=null)try{using(var sm=await AwaitOp(info.Thumbnail.OpenReadAsync()))using(var r=new Sync.DataReader(sm.GetInputStreamAt(0))){await AwaitOp(r.LoadAsync((uint)sm.Size));byte[] b=new byte[sm.Size];r.ReadBytes(b);var bi=new Imaging.BitmapImage();bi.BeginInit();var mem=new IO.MemoryStream(b);bi.StreamSource=mem;bi.CacheOption=Imaging.BitmapCacheOption.OnLoad;bi.EndInit();bi.Freeze();if(trackKey==key){cover.Source=bi;d.Children.Remove(logo);Docked(d,cover,Dock.Left);cover.Visibility=System.Windows.Visibility.Visible;}}}catch(Exception){}}
+   if(info.Thumbnail!=null)try{using(var sm=await AwaitOp(info.Thumbnail.OpenReadAsync()))using(var r=new Streams.DataReader(sm.GetInputStreamAt(0))){await AwaitOp(r.LoadAsync((uint)sm.Size));byte[] b=new byte[sm.Size];r.ReadBytes(b);var bi=new Imaging.BitmapImage();bi.BeginInit();bi.StreamSource=new IO.MemoryStream(b);bi.CacheOption=Imaging.BitmapCacheOption.OnLoad;bi.EndInit();bi.Freeze();if(trackKey==key){cover.Source=bi;d.Children.Remove(logo);Docked(d,cover,Dock.Left);cover.Visibility=System.Windows.Visibility.Visible;}}}catch(Exception){}}
   var props=session.GetTimelineProperties();
   progress.Visibility=Visibility.Visible;progress.Width=props.EndTime.TotalSeconds>0?Math.Max(0,Math.Min(280*props.Position.TotalSeconds/props.EndTime.TotalSeconds,280)):0;
-  controls.Children.Clear();var playback=session.GetPlaybackInfo();double S=Config.Size*.82/5;foreach(Tuple<int,string,Action> button in new Tuple<int,string,Action>[]{Tuple.Create(0,"\uE892",(Action)delegate{CommandMedia(0);}),Tuple.Create(1,playback.PlaybackStatus==Global.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing?"\uE769":"\uE768",(Action)delegate{CommandMedia(1);}),Tuple.Create(2,"\uE893",(Action)delegate{CommandMedia(2);})}){ Border b=AppIcon(null,button.Item2,button.Item3,S);b.BorderThickness=new Thickness();b.Background=Brushes.Transparent;b.Width=b.Height=Config.Size*.82;b.Margin=new Thickness(button.Item1==1?2:0);controls.Children.Add(b);}
+  controls.Children.Clear();var playback=session.GetPlaybackInfo();double radius=Config.Size*.82/5;foreach(Tuple<int,string,Action> button in new Tuple<int,string,Action>[]{Tuple.Create(0,"\uE892",(Action)delegate{CommandMedia(0);}),Tuple.Create(1,playback.PlaybackStatus==MediaControl.GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing?"\uE769":"\uE768",(Action)delegate{CommandMedia(1);}),Tuple.Create(2,"\uE893",(Action)delegate{CommandMedia(2);})}){ Border b=AppIcon(null,button.Item2,button.Item3,radius);b.BorderThickness=new Thickness();b.Background=Brushes.Transparent;b.Width=b.Height=Config.Size*.82;b.Margin=new Thickness(button.Item1==1?2:0);controls.Children.Add(b);}
  } catch(Exception ex) { if(!denied)try{track.Text="Música indisponível";artist.Text=Settings.Root+"\\diag.txt";File.WriteAllText(Settings.Root+"\\diag.txt",ex.GetType().FullName+": "+ex.GetBaseException().Message);}catch{} }
 }
 
