@@ -183,7 +183,7 @@ internal partial class Shield : Application
             long exStyle = ExStyle(new WindowInteropHelper(dockWindow).Handle, -20).ToInt64();
             // The value read with index -20 must have bit 128 set and bit 262144 clear, as the
             // tool-window check in the label expects.
-            Check((exStyle & 128L) != 0L && (exStyle & 262144L) == 0L && dock.TrayArrow != null, "Alt+Tab tool window and tray arrow " + Models[model]);
+            Check((exStyle & Native.ExtendedStyles.Toolwindow) != 0L && (exStyle & 262144L) == 0L && dock.TrayArrow != null, "Alt+Tab tool window and tray arrow " + Models[model]);
             Shot(dockWindow, "Modelo-" + model);
         }
 
