@@ -20,7 +20,7 @@ using Microsoft.Win32;
 
 static class Catalog {
     // The same cap that Merge and Publish apply to the index.
-    const int Limit = 30000;
+    public const int Limit = 30000;
     // The catalog file beside the program, whose text VerifyThemes checks.
     public static readonly string File = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Shield.catalog");
     static readonly Regex Words = new Regex(@"[\p{L}\p{N}]+"), Pairs = new Regex("\"(\\w+)\"\\s+\"([^\"]*)\"");

@@ -174,14 +174,14 @@ partial class Shield : Application {
                     // A folder that appears is scanned again. Entries of kind "Configurações" are
                     // skipped, and no more are added once 30000 entries are reached.
                     foreach (Entry item in Catalog.Scan(new[] { path }, new string[0], CancellationToken.None, out errors)) {
-                        if (item.Kind != "Configurações" && entries.Count < 30000) entries[item.Path] = item;
+                        if (item.Kind != "Configurações" && entries.Count < Catalog.Limit) entries[item.Path] = item;
                     }
                 }
             } catch (Exception e) {
                 Settings.Log(e.Message);
             }
         }
-        return entries.Values.Take(30000).ToArray();
+        return entries.Values.Take(Catalog.Limit).ToArray();
     }
 
     sealed class StripContext {

@@ -292,7 +292,7 @@ internal partial class Shield : Application {
         index = data; generation++; cache.Clear();
         // The status line adds the count of skipped entries when there are any. It also flags when
         // the index holds 30000 items or more.
-        State(data.Length.ToString("N0") + " itens" + (missed > 0 ? "  •  " + missed + " entradas ignoradas" : "") + (data.Length >= 30000 ? "  •  limite atingido" : ""));
+        State(data.Length.ToString("N0") + " itens" + (missed > 0 ? "  •  " + missed + " entradas ignoradas" : "") + (data.Length >= Catalog.Limit ? "  •  limite atingido" : ""));
         if (refresh != null) refresh();
         if (DockWindow != null && Config.Pins.Count > 0) { lastWindows = "!"; UpdateApps(); }
     }
