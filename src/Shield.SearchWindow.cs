@@ -93,8 +93,8 @@ internal partial class Shield : Application {
         
         Docked(foot, library, Dock.Right);
         if (offer) Docked(foot, Pill("Configurar Gaming Bar", delegate { dockPage = "Integração"; Navigate("Gaming Bar"); }, true), Dock.Right);
-        TextBlock foot_text = CreateText(state, 12, false, muted); foot_text.Margin = SymmetricThickness(8, 0);
-        Add(foot, foot_text); Docked(root, foot, Dock.Bottom);
+        TextBlock footText = CreateText(state, 12, false, muted); footText.Margin = SymmetricThickness(8, 0);
+        Add(foot, footText); Docked(root, foot, Dock.Bottom);
         Border rule2 = Rule(false); rule2.Margin = SymmetricThickness(14, 0); Docked(root, rule2, Dock.Bottom);
 
         results = new Results {
@@ -126,7 +126,7 @@ internal partial class Shield : Application {
         // Stored in a shared field so Publish can rerun the search after a new index arrives. The
         // tabs are rebuilt each time so the highlighted pill follows category.
         refresh = delegate {
-            status = foot_text; repaintTabs();
+            status = footText; repaintTabs();
             string req = input.Text, term = req.Trim();
             blank.Visibility = input.Text.Trim().Length == 0 && category == "Tudo" && mode.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
             // A query starting with "#" shows no results, only a hint line.
