@@ -87,7 +87,7 @@ internal partial class Shield {
     static void SetSystemMenu(Window w) {
         w.SourceInitialized += (s, e) => {
             IntPtr handle = new WindowInteropHelper(w).Handle;
-            ChangeStyle(handle, -16, new IntPtr(ExStyle(handle, -16).ToInt64() | 0x80000L));
+            SetWindowLongPtr(handle, -16, new IntPtr(GetWindowLongPtr(handle, -16).ToInt64() | 0x80000L));
         };
     }
 

@@ -180,7 +180,7 @@ internal partial class Shield : Application
                 Check(background is LinearGradientBrush && Math.Abs(background.Opacity - 0.24) < 0.001, "Frost Glass • opacidade de 24% apenas no fundo");
             }
 
-            long exStyle = ExStyle(new WindowInteropHelper(dockWindow).Handle, -20).ToInt64();
+            long exStyle = GetWindowLongPtr(new WindowInteropHelper(dockWindow).Handle, -20).ToInt64();
             // The value read with index -20 must have bit 128 set and bit 262144 clear, as the
             // tool-window check in the label expects.
             Check((exStyle & Native.ExtendedStyles.Toolwindow) != 0L && (exStyle & 262144L) == 0L && dock.TrayArrow != null, "Alt+Tab tool window and tray arrow " + Models[model]);

@@ -98,7 +98,7 @@ partial class Shield {
         background.Content = new Border { Background = Alpha(Brushes.Black, .5), Width = SystemParameters.VirtualScreenWidth, Height = SystemParameters.VirtualScreenHeight };
         background.Left = background.Top = 0;
         IntPtr h = new WindowInteropHelper(background).EnsureHandle();
-        if (clickThrough) ChangeStyle(h, -20, new IntPtr(ExStyle(h, -20).ToInt64() | Native.ExtendedStyles.Transparent));
+        if (clickThrough) SetWindowLongPtr(h, -20, new IntPtr(GetWindowLongPtr(h, -20).ToInt64() | Native.ExtendedStyles.Transparent));
         desktopChild = SetParent(h, GetShellWindow()) != IntPtr.Zero;
         background.Show();
     }

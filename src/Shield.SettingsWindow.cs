@@ -690,7 +690,7 @@ internal partial class Shield : Application
         {
             IntPtr handle = new WindowInteropHelper(w).Handle;
             // Tool window style without the app-window flag, so it stays off the taskbar.
-            ChangeStyle(handle, -20, new IntPtr((ExStyle(handle, -20).ToInt64() | Native.ExtendedStyles.Toolwindow) & ~0x40000L));
+            SetWindowLongPtr(handle, -20, new IntPtr((GetWindowLongPtr(handle, -20).ToInt64() | Native.ExtendedStyles.Toolwindow) & ~0x40000L));
             SetWindowPos(handle, IntPtr.Zero, 0, 0, 0, 0, 0x37);
         };
     }

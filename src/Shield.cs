@@ -316,9 +316,9 @@ static extern int GetWindowText(IntPtr h,System.Text.StringBuilder text,int max)
 [DllImport("user32.dll")]static extern IntPtr GetWindow(IntPtr h,uint cmd);
 [DllImport("user32.dll")]static extern uint GetWindowThreadProcessId(IntPtr h,out uint pid);
 [DllImport("dwmapi.dll")]static extern int DwmGetWindowAttribute(IntPtr h,int id,out int val,int len);
-[DllImport("user32.dll",EntryPoint="GetWindowLongPtrW")]static extern IntPtr ExStyle(IntPtr h,int index);
+[DllImport("user32.dll",EntryPoint="GetWindowLongPtrW")]static extern IntPtr GetWindowLongPtr(IntPtr h,int index);
 [DllImport("user32.dll",EntryPoint="SetWindowLongPtrW")]
-static extern IntPtr ChangeStyle(IntPtr h,int index,IntPtr value);
+static extern IntPtr SetWindowLongPtr(IntPtr h,int index,IntPtr value);
 [DllImport("user32.dll")]static extern bool GetClientRect(IntPtr h,out Bounds b);
 [DllImport("user32.dll")]static extern bool ClientToScreen(IntPtr h,ref System.Drawing.Point p);
 [DllImport("user32.dll")]static extern bool PostMessage(IntPtr h,uint m,IntPtr w,IntPtr l);
