@@ -186,7 +186,7 @@ partial class Shield : Application {
 
     sealed class StripContext {
         public Strip DockStrip;
-        public Shield Main2;
+        public Shield Host;
         public DockView Dock;
 
         // Shell notification for the strip: coalesced into one queued reposition.
@@ -195,7 +195,7 @@ partial class Shield : Application {
             // bursts into one reposition.
             if (msg == StripMessage && wp.ToInt32() == 1 && DockStrip.registered && !DockStrip.busy && !DockStrip.queued) {
                 DockStrip.queued = true;
-                Main2.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(Reposition));
+                Host.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(Reposition));
             }
             return IntPtr.Zero;
         }
@@ -207,13 +207,13 @@ partial class Shield : Application {
         public void Reposition() {
             // Cleared first so later notifications can queue again.
             DockStrip.queued = false;
-            if (!DockStrip.registered || Main2.exiting || !Main2.docks.Contains(Dock)) return;
+            if (!DockStrip.registered || Host.exiting || !Host.docks.Contains(Dock)) return;
             try {
-                Main2.Position(Dock);
+                Host.Position(Dock);
             } catch (Exception e) {
                 Settings.Log(e.Message);
                 // If placing the dock throws, the error is logged and FallBack runs.
-                Main2.FallBack();
+                Host.FallBack();
             }
         }
     }

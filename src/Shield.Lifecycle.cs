@@ -421,7 +421,7 @@ partial class Shield
         s.source = System.Windows.Interop.HwndSource.FromHwnd(handle);
         // The shell's notifications (StripMessage, code in wParam) go to StripContext, which
         // coalesces them into one reposition.
-        var context = new StripContext { DockStrip = s, Main2 = this, Dock = d };
+        var context = new StripContext { DockStrip = s, Host = this, Dock = d };
         s.hook = context.WindowProc;
         s.source.AddHook(s.hook);
         s.registered = SHAppBarMessage(ABM_NEW, ref s.data) != UIntPtr.Zero;
