@@ -19,8 +19,8 @@ internal static partial class Native {
     /// GetWindow commands. Top-level windows have no parent, so the owner (GW_OWNER, 4) is the
     /// relation a floating window must not have.
     /// </summary>
-    internal static class DesktopRelation {
-        public const uint Parent = 4;
+    internal static class WindowRelation {
+        public const uint Owner = 4;
     }
 
     internal static class WindowStyles {

@@ -727,12 +727,12 @@ partial class Shield
         Dim();
         await System.Threading.Tasks.Task.Delay(1000);
         Check(background != null && IsWindow(background.Handle) && desktopChild, "Fundo em segundo plano");
-        Check(backgroundWindow != null && GetWindow(backgroundWindow.Handle, Native.DesktopRelation.Parent) == IntPtr.Zero &&
+        Check(backgroundWindow != null && GetWindow(backgroundWindow.Handle, Native.WindowRelation.Owner) == IntPtr.Zero &&
             (Native.Of(backgroundWindow.Handle).Style & Native.WindowStyles.Child) == 0, "Prompt da prévia em janela suspensa");
-        Check(DockWindow != null && DockWindow.Panel != null && GetWindow(DockWindow.W.Handle, Native.DesktopRelation.Parent) == IntPtr.Zero, "Barra de atalho autônoma");
+        Check(DockWindow != null && DockWindow.Panel != null && GetWindow(DockWindow.W.Handle, Native.WindowRelation.Owner) == IntPtr.Zero, "Barra de atalho autônoma");
         foreach (var d in widgets)
         {
-            Check(GetWindow(d.W.Handle, Native.DesktopRelation.Parent) == IntPtr.Zero &&
+            Check(GetWindow(d.W.Handle, Native.WindowRelation.Owner) == IntPtr.Zero &&
                 (Native.Of(d.W.Handle).Style & Native.WindowStyles.Child) == 0, "Widget suspenso " + d.Id);
         }
         NoDim();
@@ -752,7 +752,7 @@ partial class Shield
         ShowPreview(folder.A, folder.B);
         await System.Threading.Tasks.Task.Delay(650);
         Check(backgroundWindow != null && backgroundWindow.IsVisible && GetForegroundWindow() == was &&
-            GetWindow(backgroundWindow.Handle, Native.DesktopRelation.Parent) == IntPtr.Zero, "Prompt único da prévia durante a sobreposição");
+            GetWindow(backgroundWindow.Handle, Native.WindowRelation.Owner) == IntPtr.Zero, "Prompt único da prévia durante a sobreposição");
         if (backgroundWindow != null) { Shot(backgroundWindow, "V21-Prévia-Final"); }
         clickThrough = true;
         Check(backgroundWindow.WindowStyle == System.Windows.WindowStyle.None && backgroundWindow.Owner == null &&

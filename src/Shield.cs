@@ -381,7 +381,7 @@ List<Target> WindowsList(){
  var all=new List<Target>();
  EnumWindows((h,p)=>{
   uint pid;GetWindowThreadProcessId(h,out pid);
-  if(pid==ownProcessId||!IsWindowVisible(h)||GetWindow(h,Native.DesktopRelation.Parent)!=IntPtr.Zero)return true;
+  if(pid==ownProcessId||!IsWindowVisible(h)||GetWindow(h,Native.WindowRelation.Owner)!=IntPtr.Zero)return true;
   int cloaked;if(DwmGetWindowAttribute(h,14,out cloaked,4)==0&&cloaked!=0)return true;
   var text=new StringBuilder(256);
   if(GetWindowText(h,text,256)==0||text.ToString()=="Program Manager")return true;
