@@ -207,7 +207,7 @@ internal static class NotificationArea {
     /// Hands a fresh read to the watchers when it differs from the last one they saw, so an open
     /// panel redraws itself. False when nothing changed.
     /// </summary>
-    internal static bool Reopen(List<Entry> entries) {
+    internal static bool NotifyChanged(List<Entry> entries) {
         string now = Signature(entries);
         if (now == Interlocked.Exchange(ref snapshot, now)) return false;
         lock (watchers) if (watchers.Count == 0) return false;

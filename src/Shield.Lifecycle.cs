@@ -726,7 +726,7 @@ partial class Shield
     {
         Dim();
         await System.Threading.Tasks.Task.Delay(1000);
-        Check(background != null && IsWindow(background.Handle) && desktopChild, "Fundo em segundo plano");
+        Check(dimLayer != null && IsWindow(dimLayer.Handle) && desktopChild, "Fundo em segundo plano");
         Check(backgroundWindow != null && GetWindow(backgroundWindow.Handle, Native.WindowRelation.Owner) == IntPtr.Zero &&
             (Native.Of(backgroundWindow.Handle).Style & Native.WindowStyles.Child) == 0, "Prompt da prévia em janela suspensa");
         Check(DockWindow != null && DockWindow.Panel != null && GetWindow(DockWindow.W.Handle, Native.WindowRelation.Owner) == IntPtr.Zero, "Barra de atalho autônoma");

@@ -25,7 +25,7 @@ partial class Shield {
     /// The dimming layer; desktopChild tells whether it was made a child of the shell's desktop
     /// window, and clickThrough lets clicks pass through it to the desktop (WS_EX_TRANSPARENT).
     /// </summary>
-    Window background;
+    Window dimLayer;
     bool desktopChild, clickThrough;
 
     /// <summary>The selected result's picture, which PaintImage paints at the hover size.</summary>
@@ -94,22 +94,22 @@ partial class Shield {
     /// window, so it lies on the desktop and under every top-level window, the widgets included.
     /// </summary>
     void Dim() {
-        background = Frame("Shield", false, false, false);
-        background.Content = new Border { Background = Alpha(Brushes.Black, .5), Width = SystemParameters.VirtualScreenWidth, Height = SystemParameters.VirtualScreenHeight };
-        background.Left = background.Top = 0;
-        IntPtr h = new WindowInteropHelper(background).EnsureHandle();
+        dimLayer = Frame("Shield", false, false, false);
+        dimLayer.Content = new Border { Background = Alpha(Brushes.Black, .5), Width = SystemParameters.VirtualScreenWidth, Height = SystemParameters.VirtualScreenHeight };
+        dimLayer.Left = dimLayer.Top = 0;
+        IntPtr h = new WindowInteropHelper(dimLayer).EnsureHandle();
         if (clickThrough) SetWindowLongPtr(h, -20, new IntPtr(GetWindowLongPtr(h, -20).ToInt64() | Native.ExtendedStyles.Transparent));
         desktopChild = SetParent(h, GetShellWindow()) != IntPtr.Zero;
-        background.Show();
+        dimLayer.Show();
     }
 
-    void NoDim() { Dismiss(ref background); desktopChild = false; }
+    void NoDim() { Dismiss(ref dimLayer); desktopChild = false; }
 
     /// <summary>Completes once no picture waits for the icon worker.</summary>
     async Task Remaining() { while (waiting.Count > 0) await Task.Delay(50); }
 
     /// <summary>The line the background-apps panel shows when no tile is listed.</summary>
-    static string searchMsg(List<NotificationArea.Entry> living, string term) {
+    static string NoAppsText(List<NotificationArea.Entry> living, string term) {
         return living.Count == 0 ? "Nenhum aplicativo em segundo plano" : "Nenhum aplicativo corresponde a “" + term + "”";
     }
 

@@ -171,7 +171,7 @@ StackPanel TrayActions(NotificationArea.Entry icon,Action back,Action<bool> send
 }
 /// <summary>
 /// Shows or refreshes the panel next to anchorButton. A new panel is built when none is visible or
-/// refresh is true. Otherwise the fresh entries go to NotificationArea.Reopen, and the existing
+/// refresh is true. Otherwise the fresh entries go to NotificationArea.NotifyChanged, and the existing
 /// panel is activated only when that returns false.
 /// </summary>
 async void BackgroundApps(Button anchorButton,bool refresh=false){
@@ -218,7 +218,7 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
    // movable holds the keys of the entries that can move: Index values when sorted is true,
    // else positions in living, as the arrow buttons look them up.
    HashSet<int> movable=new HashSet<int>(shown.Where(e=>e.CanMove).Select(e=>sorted?e.Index:living.IndexOf(e)));
-   if(shown.Count==0)Add(box,Row(searchMsg(living,term),CreateIcon("\uE721",12,muted),null));
+   if(shown.Count==0)Add(box,Row(NoAppsText(living,term),CreateIcon("\uE721",12,muted),null));
    else if(sorted)foreach(var entry in shown){
     Button active=null;DockPanel row=null;
     active=BackgroundTile(entry,o=>{Dismiss(ref panel);TrayDetails(o,()=>BackgroundApps(anchorButton),()=>Dismiss(ref backgroundWindow));},hint);
@@ -304,7 +304,7 @@ async void BackgroundApps(Button anchorButton,bool refresh=false){
    panel.Closed+=(s,e)=>{NotificationArea.Unwatch(watch);if(ReferenceEquals(s,backgroundWindow))backgroundWindow=null;};
    backgroundWindow=panel;
   panel.Show();panel.Activate();selection();
- }else if(!NotificationArea.Reopen(entries))backgroundWindow.Activate();
+ }else if(!NotificationArea.NotifyChanged(entries))backgroundWindow.Activate();
 }
 [DllImport("user32.dll")]static extern bool EnumWindows(EachWindow cb,IntPtr p);
 [DllImport("user32.dll")]static extern bool IsWindowVisible(IntPtr h);
