@@ -14,12 +14,12 @@ using System.Windows.Interop;
 partial class Shield {
     partial class DockView {
         public string Side;
-        public List<(Entry A, Button B)> Items = new List<(Entry A, Button B)>();
+        public List<(Entry Entry, Button Tile)> Items = new List<(Entry Entry, Button Tile)>();
         public FrameworkElement Panel => W.Content as FrameworkElement;
         public static implicit operator Window(DockView d) => d?.W;
     }
 
-    List<(Entry A, Button B)> barItems => docks.Count == 0 ? new List<(Entry A, Button B)>() : docks[0].Items;
+    List<(Entry Entry, Button Tile)> barItems => docks.Count == 0 ? new List<(Entry Entry, Button Tile)>() : docks[0].Items;
 
     /// <summary>
     /// Folder windows opened from the dock, by pin; nothing opens one yet.

@@ -646,7 +646,7 @@ partial class Shield
         Config.Glass = 0;
         Apply();
         var view = barItems.First();
-        var node = barItems.Last().B;
+        var node = barItems.Last().Tile;
         // Simulates a drag message aimed at the screen point of an unselected item. The drop state
         // must be set, and the Resume message then ends the drag.
         var h = Native.HandleMessage(new Native.Window(source.Handle),
@@ -705,7 +705,7 @@ partial class Shield
         Paint();
         await System.Threading.Tasks.Task.Delay(120);
         IntPtr before = System.Windows.Interop.HwndSource.FromHwnd(main.Handle).Handle;
-        if (entry != null) { ShowPreview(entry, barItems.First().B); }
+        if (entry != null) { ShowPreview(entry, barItems.First().Tile); }
         await System.Threading.Tasks.Task.Delay(540);
         if (previewWindow != null) { Shot(previewWindow, "V21-Prévia"); }
         ClosePreview();
@@ -748,8 +748,8 @@ partial class Shield
         // The foreground window is recorded before the preview so the check can confirm the
         // preview does not take focus.
         IntPtr was = GetForegroundWindow();
-        var folder = barItems.First(t => t.A.Location == work);
-        ShowPreview(folder.A, folder.B);
+        var folder = barItems.First(t => t.Entry.Location == work);
+        ShowPreview(folder.Entry, folder.Tile);
         await System.Threading.Tasks.Task.Delay(650);
         Check(backgroundWindow != null && backgroundWindow.IsVisible && GetForegroundWindow() == was &&
             GetWindow(backgroundWindow.Handle, Native.WindowRelation.Owner) == IntPtr.Zero, "Prompt único da prévia durante a sobreposição");
